@@ -1,0 +1,44 @@
+using System;
+using MeltaTra.Client;
+
+namespace MeltaTra.Client
+{
+	/// <summary>
+	/// PreChangeID stays as text. Repository and user are resolved on every access.
+	/// </summary>
+	public class ReviewAcceptedEvent
+	{
+		public Connection Connection;
+
+		public string RepositoryName;
+		public string PreChangeID;
+		internal string UserName;
+		public DateTime DateAndTime;
+
+		public ReviewAcceptedEvent()
+		{
+		}
+
+
+		public Repository Repository
+		{
+			get
+			{
+				Repository oRepos = Connection.Repositories[RepositoryName];
+				return oRepos;
+			}
+		}
+
+
+		public UserOrGroup User
+		{
+			get
+			{
+				UserOrGroup oUser = Connection.Users.ByName(UserName);
+
+				return oUser;
+			}
+		}
+
+	}
+}

@@ -1,0 +1,43 @@
+using System;
+using MeltaTra.Client;
+
+namespace MeltaTra.Client
+{
+	/// <summary>
+	/// PreChangeID stays as text. Repository and user are resolved on every access.
+	/// </summary>
+	public class ReviewFailedEvent
+	{
+		public Connection Connection;
+
+		internal string RepositoryName;
+		public string PreChangeID;
+		internal string UserName;
+		public DateTime DateAndTime;
+
+		public ReviewFailedEvent()
+		{
+		}
+
+
+		public Repository Repository
+		{
+			get
+			{
+				Repository oRepos = Connection.Repositories[RepositoryName];
+				return oRepos;
+			}
+		}
+
+
+		public UserOrGroup User
+		{
+			get
+			{
+				UserOrGroup oUser = Connection.Users.ByName(UserName);
+
+				return oUser;
+			}
+		}
+	}
+}

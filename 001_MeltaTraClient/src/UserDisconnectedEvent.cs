@@ -1,0 +1,32 @@
+using System;
+using MeltaTra.Client;
+
+namespace MeltaTra.Client
+{
+	public class UserDisconnectedEvent
+	{
+		public Connection Connection;
+
+		internal string UserName;
+		public string ClientName;
+		public string Address;
+		public DateTime DateAndTime;
+
+		public UserDisconnectedEvent()
+		{
+		}
+
+		/// <summary>
+		/// Looked up by name in the connection's users on every access, not cached.
+		/// </summary>
+		public UserOrGroup User
+		{
+			get
+			{
+				UserOrGroup oUser = Connection.Users.ByName(UserName);
+
+				return oUser;
+			}
+		}
+	}
+}
