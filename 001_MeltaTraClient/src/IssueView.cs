@@ -308,7 +308,7 @@ namespace MeltaTra.Client
                 {
                     // Only the first folder with this name is followed; a miss deeper down returns
                     // null without trying a later folder of the same name.
-                    if (oItem.Name == strCurrentFolder && oItem.ViewType == SDK.TPCMIssueViewType.pcmViewTypeFolder)
+                    if (oItem.Name == strCurrentFolder && oItem.ViewType == SDK.TPCMIssueViewType.pcmIssueviewFolder)
                     {
                         return new IssueViews(m_oRepository, oItem.Id).ByPath(strRemainingPath);
                     }                             

@@ -91,7 +91,7 @@ namespace MeltaTra.Client
 						bFound = true;
 						break;
 					}
-					else if (oValidUserOrGroup.UserType == SDK.TPCMUserType.pcmuserNormal &&
+					else if (oValidUserOrGroup.UserType == SDK.TPCMUserType.pcmuserReal &&
 							 oValidUserOrGroup.IsGroup && !oUser.IsGroup)
 					{
 						// Is the user contained within the group?

@@ -58,7 +58,7 @@ namespace MeltaTra.Client
         {
             SDK.TPCMReturnCode ret = SDK.PCM_CreateRepository(m_oConnection.Handle, strName);
             m_oConnection.HandleExceptions();
-            if(ret == SDK.TPCMReturnCode.OK)
+            if(ret == SDK.TPCMReturnCode.pcmSuccess)
             {
                 // The connection is refreshed so the new repository appears in its list before it
                 // is looked up by name.

@@ -109,7 +109,7 @@ namespace MeltaTra.Client
             // HandleExceptions runs before the return code is checked, so an error it raises takes
             // precedence over the null return below.
             Connection.HandleExceptions();
-            if (ret == SDK.TPCMReturnCode.OK)
+            if (ret == SDK.TPCMReturnCode.pcmSuccess)
             {
                 ProjectItem oParentItem = null;
                 if (tStreamType.nProjectId > 0)
@@ -369,7 +369,7 @@ namespace MeltaTra.Client
                 m_oConnection.HandleExceptions();
                 // Iteration ends on the first non-OK code, which also covers a repository with no
                 // streams.
-                while(ret == SDK.TPCMReturnCode.OK)
+                while(ret == SDK.TPCMReturnCode.pcmSuccess)
                 {
                     m_arrStreams.Add(new Stream(t.nId, t.nParentId, t.strName, t.strDescription, t.nRootFolderId, t.bIsFolder, t.nLastParentRefNo, t.nLockUserId, t.strStreamPath, this));
                     ret = SDK.PCM_GetNextStream(m_oConnection.Handle, Id, ref tHandle, ref t);
@@ -396,7 +396,7 @@ namespace MeltaTra.Client
                 uint nIter = 0;			
                 ret = SDK.PCM_GetFirstWorkspace(m_oConnection.Handle, m_tHandle, ref nIter, ref t);
                 m_oConnection.HandleExceptions();
-                while(ret == SDK.TPCMReturnCode.OK)
+                while(ret == SDK.TPCMReturnCode.pcmSuccess)
                 {
                     m_arrWorkspaces.Add(new Workspace(this, t));
                     ret = SDK.PCM_GetNextWorkspace(m_oConnection.Handle, m_tHandle, ref nIter, ref t);

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Xml.Linq;
 using MeltaTra.Client;
-using MeltaTra.Client.SDK;
+using static MeltaTra.Client.SDK;
 
 namespace MeltaTra.Server
 {
@@ -289,7 +289,7 @@ namespace MeltaTra.Server
                 Connection conn = null;
                 uint nPlugin = 0;
                 TPCMReturnCode result = ServerPlugin.AddPlugin(tConfig.oType.Assembly.GetName().Name, tConfig.oType.Name, tConfig.nInstance.ToString(), ref nPlugin);
-                if (result == TPCMReturnCode.CM_Ok)
+                if (result == TPCMReturnCode.pcmSuccess)
                 {
                     bool bRunning = false; 
                     bool bLoop = true;
@@ -311,7 +311,7 @@ namespace MeltaTra.Server
                                 // Stop (and restart below)
                                 tConfig.oPlugin.OnStop();
                                 bRunning = false;
-                                ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.Pending);
+                                ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.pluginStatusStopped);
                             }
                         }
                         #endregion
@@ -324,19 +324,19 @@ namespace MeltaTra.Server
                             try
                             {
                                 result = ServerPlugin.GetPluginRequest(nPlugin, ref nRequest);
-                                if (result == TPCMReturnCode.CM_Ok)
+                                if (result == TPCMReturnCode.pcmSuccess)
                                 {
                                     switch (nRequest)
                                     {
-                                        case (TPCMPluginRequest.Disable):
+                                        case (TPCMPluginRequest.pluginRequestStop):
                                             tConfig.oPlugin.OnStop();
                                             bRunning = false;
-                                            ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.Pending);
+                                            ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.pluginStatusStopped);
                                             break;
-                                        case (TPCMPluginRequest.Unload):
+                                        case (TPCMPluginRequest.pluginRequestHalt):
                                             tConfig.oPlugin.OnStop();
                                             bRunning = false;
-                                            ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.Pending);
+                                            ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.pluginStatusStopped);
                                             bLoop = false;
                                             break;
                                     }
@@ -365,11 +365,11 @@ namespace MeltaTra.Server
                                 // up to about 5 seconds to be acted on.
                                 Thread.Sleep(5000);  // Only check every 5 seconds
                                 result = ServerPlugin.GetPluginRequest(nPlugin, ref nRequest);
-                                if (result == TPCMReturnCode.CM_Ok)
+                                if (result == TPCMReturnCode.pcmSuccess)
                                 {
                                     switch (nRequest)
                                     {
-                                        case (TPCMPluginRequest.Enable):
+                                        case (TPCMPluginRequest.pluginRequestStart):
                                             // An Enable request does nothing while the config file
                                             // says Enabled is not true.
                                             if (tConfig.bEnabled)
@@ -377,7 +377,7 @@ namespace MeltaTra.Server
                                                 string strPwd = ServerPlugin.GetPluginPwd().ToString();
                                                 // The login name is built from the server-assigned
                                                 // plugin number, e.g. nPlugin 3 gives "plugin_3".
-                                                conn = new Connection("localhost", (int)ServerPlugin.GetPortNo(), TPCMAuthType.Pcm5Password, string.Format("plugin_{0}", nPlugin), strPwd);
+                                                conn = new Connection("localhost", (int)ServerPlugin.GetPortNo(), TPCMAuthType.pcmauthPassword, string.Format("plugin_{0}", nPlugin), strPwd);
                                                 if (conn.Connect())
                                                 {
                                                     try
@@ -398,23 +398,23 @@ namespace MeltaTra.Server
                                                         }
                                                         if (tConfig.oPlugin.OnStart(oDoc.Root, conn))
                                                         {
-                                                            ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.Running);
+                                                            ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.pluginStatusRunning);
                                                             bRunning = true;
                                                         }
                                                         else
                                                         {
                                                             ServerPlugin.LogWarning(string.Format("OnStart failed for plugin {0}", tConfig.oType.Name));
-                                                            ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.Failed);
+                                                            ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.pluginStatusError);
                                                             // A failed start posts Disable so the instance stays
                                                             // stopped until it is enabled again.
-                                                            ServerPlugin.SetPluginRequest(nPlugin, TPCMPluginRequest.Disable);
+                                                            ServerPlugin.SetPluginRequest(nPlugin, TPCMPluginRequest.pluginRequestStop);
                                                         }
                                                     }
                                                     catch (Exception e)
                                                     {
                                                         ServerPlugin.LogWarning(string.Format("OnStart threw an exception for plugin {0}: {1}", tConfig.oType.Name, e.Message));
-                                                        ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.Failed);
-                                                        ServerPlugin.SetPluginRequest(nPlugin, TPCMPluginRequest.Disable);
+                                                        ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.pluginStatusError);
+                                                        ServerPlugin.SetPluginRequest(nPlugin, TPCMPluginRequest.pluginRequestStop);
                                                     }
                                                 }
                                                 else
@@ -423,7 +423,7 @@ namespace MeltaTra.Server
                                                 }
                                             }
                                             break;
-                                        case (TPCMPluginRequest.Unload):
+                                        case (TPCMPluginRequest.pluginRequestHalt):
                                             bLoop = false;                      
                                             break;
                                     }
@@ -438,7 +438,7 @@ namespace MeltaTra.Server
                     }
                 }
                 // Also reached when AddPlugin did not return CM_Ok; nPlugin is then still 0.
-                ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.Unloaded);
+                ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.pluginStatusHalted);
             }
             catch (Exception e)
             {

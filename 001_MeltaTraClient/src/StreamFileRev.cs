@@ -1,0 +1,27 @@
+using System;
+
+namespace MeltaTra.Client
+{
+    /// <summary>One revision of a stream file.</summary>
+    public class StreamFileRev
+    {
+        private SDK.TPCMStreamFileRev m_tRev;
+
+        internal StreamFileRev(SDK.TPCMStreamFileRev tRev)
+        {
+            m_tRev = tRev;
+        }
+
+        /// <summary>The revision number.</summary>
+        public uint Revision
+        {
+            get { return m_tRev.nRevision; }
+        }
+
+        /// <summary>The id of the change that made this revision.</summary>
+        public string ChangeID
+        {
+            get { return m_tRev.pszChangeID; }
+        }
+    }
+}

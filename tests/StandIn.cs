@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using MeltaTra.Client;
+using Xunit;
+
+// The tests share the stand-in's state, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MeltaTra.Tests
+{
+    /// <summary>
+    /// Drives the stand-in for the native SDK and the server: each test loads a seed it writes,
+    /// in a folder of its own, and starts with no cached connections.
+    /// </summary>
+    public static class StandIn
+    {
+        private delegate int LoadSeedFunction(string strPath);
+
+        private static readonly IntPtr s_hLibrary = NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory,
+            (string)typeof(SDK).GetField("DLLNAME", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)));
+
+        /// <summary>The folder of the current test's files.</summary>
+        public static string Folder { get; private set; }
+
+        /// <summary>Writes the seed ("{dir}" stands for the test's folder) and loads it.</summary>
+        public static void Load(string strSeed)
+        {
+            ConnectionFactory.Shutdown();
+            Folder = Path.Combine(Path.GetTempPath(), "meltatra-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            string strPath = Path.Combine(Folder, "seed.txt");
+            File.WriteAllText(strPath, strSeed.Replace("{dir}", Folder));
+            LoadSeedFunction fnLoad = Marshal.GetDelegateForFunctionPointer<LoadSeedFunction>(NativeLibrary.GetExport(s_hLibrary, "STUB_LoadSeed"));
+            Assert.Equal(1, fnLoad(strPath));
+        }
+    }
+}
