@@ -416,7 +416,7 @@ namespace MeltaTra.Client
 				if (oNewOwner == null)
 				{
 					// If no owner is given, the first valid end user of the action is used. If the
-					// action lists none, the owner stays null.
+					// action lists none, no owner (id 0) is sent.
 					if (oAction.ValidEndUsers.Count > 0)
 					{
 						oNewOwner = oAction.ValidEndUsers[0];
@@ -426,7 +426,7 @@ namespace MeltaTra.Client
 				SDK.TPCMReturnCode rv = SDK.PCM_PerformIssueAction(
 					m_oRepository.Connection.Handle,
 					m_oRepository.Id, m_nId, oAction.Id,
-					oNewOwner.Id, strActionDescription, nActionTime);
+					oNewOwner == null ? 0 : oNewOwner.Id, strActionDescription, nActionTime);
 				m_oRepository.Connection.HandleExceptions();
 
 				return (rv == SDK.TPCMReturnCode.pcmSuccess);

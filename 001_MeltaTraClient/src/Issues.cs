@@ -274,8 +274,11 @@ namespace MeltaTra.Client
 		/// <returns>IssuetEmums to handle enumerating through issues</returns>
 		public IEnumerator GetEnumerator()
 		{
-			// The enumerator receives this collection's cached query handle, not a new one.
-			return new IssueEnum(m_oRepository, IssueQueryHandle);
+			// The enumerator destroys the query handle it receives, so the collection hands its
+			// handle over and makes a new one when it next needs one.
+			IntPtr tHandle = IssueQueryHandle;
+			m_tIssueQueryHandle = IntPtr.Zero;
+			return new IssueEnum(m_oRepository, tHandle);
 		}
 
 		// Private members
