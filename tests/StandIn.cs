@@ -17,6 +17,7 @@ namespace MeltaTra.Tests
     public static class StandIn
     {
         private delegate int LoadSeedFunction(string strPath);
+        private delegate int PostSysEventFunction(string strEvent);
 
         private static readonly IntPtr s_hLibrary = NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory,
             (string)typeof(SDK).GetField("DLLNAME", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)));
@@ -34,6 +35,19 @@ namespace MeltaTra.Tests
             File.WriteAllText(strPath, strSeed.Replace("{dir}", Folder));
             LoadSeedFunction fnLoad = Marshal.GetDelegateForFunctionPointer<LoadSeedFunction>(NativeLibrary.GetExport(s_hLibrary, "STUB_LoadSeed"));
             Assert.Equal(1, fnLoad(strPath));
+        }
+
+        /// <summary>Posts a system event that no SDK call causes (format: see STUB_PostSysEvent).</summary>
+        public static void PostSysEvent(string strEvent)
+        {
+            PostSysEventFunction fnPost = Export<PostSysEventFunction>("STUB_PostSysEvent");
+            Assert.Equal(1, fnPost(strEvent));
+        }
+
+        /// <summary>A function of the stand-in that the client assembly does not reach, as a delegate.</summary>
+        public static T Export<T>(string strName) where T : Delegate
+        {
+            return Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(s_hLibrary, strName));
         }
     }
 }

@@ -437,7 +437,7 @@ namespace MeltaTra.Server
                        	#endregion
                     }
                 }
-                // Also reached when AddPlugin did not return CM_Ok; nPlugin is then still 0.
+                // Also reached when AddPlugin did not return pcmSuccess; nPlugin is then still 0.
                 ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.pluginStatusHalted);
             }
             catch (Exception e)
@@ -475,7 +475,7 @@ namespace MeltaTra.Server
             }
             else
             {
-                ServerPlugin.LogWarning(string.Format("Plugin {0} will not be enabled. The 'EnableLog' element is not set in the config file '{1}'", tConfig.oType.Name, tConfig.strConfigPath));
+                ServerPlugin.LogWarning(string.Format("Plugin {0} log will not be enabled. The 'EnableLog' element is not set in the config file '{1}'", tConfig.oType.Name, tConfig.strConfigPath));
             }
         }
                                  
