@@ -521,7 +521,7 @@ EXPORT TPCMReturnCode PCM_ConnectToServer(void* hConnection, unsigned* pnPermiss
         bPlugin = bPlugin || pConn->strUser == "plugin_" + std::to_string(oPlugin.nId);
     if (bPlugin)
     {
-        if (pConn->strPassword != std::to_string(g_nPluginPwd))
+        if (g_nPluginPwd == 0 || pConn->strPassword != std::to_string(g_nPluginPwd))
             return pcmFailedToConnect;
     }
     else if (pUser == nullptr || pUser->bLocked || pUser->strPassword != pConn->strPassword)
