@@ -332,7 +332,7 @@ Change& submitToStream(Repos& oRepos, Stream& oStream, const std::vector<Pending
             itFile = oStream.files.emplace(oPending.strPath, oFile).first;
         }
         StreamFileRec& oFile = itFile->second;
-        const Revision* pHead = headRev(oFile);
+        unsigned nBaseRev = headRev(oFile) ? headRev(oFile)->nRev : 0;   // read before revs grows
 
         Revision oRev;
         oRev.nRev = oFile.revs.empty() ? 1 : oFile.revs.back().nRev + 1;
@@ -346,7 +346,7 @@ Change& submitToStream(Repos& oRepos, Stream& oStream, const std::vector<Pending
         oFile.revs.push_back(oRev);
 
         oItem.nFileId = oFile.nId;
-        oItem.nServerBase = pHead ? pHead->nRev : 0;
+        oItem.nServerBase = nBaseRev;
         oItem.nServerNew = oPending.nType == pcmDelete ? 0 : oRev.nRev;
         oItem.strMIME = oRev.strFileType;
 

@@ -387,3 +387,22 @@ template <class T> struct Query : Handle
     size_t nPos = 0;
     unsigned nReposId = 0, nParentId = 0;
 };
+
+// ---- streams, workspaces and changesets ----
+
+enum { pcmWSLocalChanges = 0, pcmWSIntegChanges = 1 };
+enum { pcmPathTypeFolderOnly = 1, pcmPathTypeFullPath = 2 };
+
+// A row of a changeset query: a submitted change, or a workspace's local or integrated changeset.
+struct ChangesetRow
+{
+    unsigned nId = 0, nClientId = 0, nRefNo = 0, nStreamId = 0, nMappingId = 0; time_t tTime = 0;
+    std::string strId, strDesc, strClient; unsigned nItemCount = 0;
+    bool bPending = false, bOurs = false, bDefault = false;
+};
+// A row of a change item query: an item and the change that holds it.
+struct ChangeItemRow { unsigned nChangeId; std::string strChangeId; ItemRec oItem; };
+// The row of a submitted change (streams.cpp).
+ChangesetRow changesetRow(const Change& oChange);
+// The rows of a change's items, numbered from 1 (streams.cpp).
+std::vector<ChangeItemRow> changeItemRows(unsigned nChangeId, const std::string& strChangeId, const std::vector<ItemRec>& arrItems);
