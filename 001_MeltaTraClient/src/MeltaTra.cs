@@ -561,7 +561,7 @@ namespace MeltaTra.Client
 	}
 	public class Feature : ProjectItem
 	{
-		internal Feature( SDK.TStreamType tFeature,  ProjectItem oParent ): base( tFeature,  oParent.Project, oParent.Version,  oParent )
+		internal Feature( SDK.TStreamType tFeature,  ProjectItem oParent ): base( tFeature,  oParent != null ? oParent.Project : null, oParent != null ? oParent.Version : null,  oParent )
 		{
 			
 		}
