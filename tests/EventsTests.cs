@@ -137,5 +137,36 @@ repos|1|Main|255
                 Assert.Equal(42u, ((EventCreatedEvent)mapSeen["EventCreated"]).EventID);
             }
         }
+
+        [Fact]
+        public void SubmittingAChangeAndCreatingARepositoryRaiseTheirEvents()
+        {
+            StandIn.Load(WorkspaceTests.Seed);
+            ChangeSubmittedEvent oSubmitted = null;
+            ReposCreatedEvent oCreated = null;
+            UserConnectedEvent oConnected = null;
+            using (Connection oWatcher = new Connection("meltatra-test", 7001, SDK.TPCMAuthType.pcmauthPassword, "alice", "secret"))
+            {
+                Assert.True(oWatcher.Connect());
+                oWatcher.ChangeSubmitted += e => oSubmitted = e;
+                oWatcher.ReposCreated += e => oCreated = e;
+                oWatcher.UserConnected += e => oConnected = e;
+
+                // The default connection connects on first use.
+                Workspace oWorkspace = WorkspaceTests.Open();
+                oWorkspace.UpdateToLatest(out _);
+                Changeset oChange = WorkspaceTests.SubmitEdit(oWorkspace, "alpha 2", "Edit a");
+                ConnectionFactory.Default.Repositories.CreateNew("Docs");
+                for (int n = 0; n < 10 && oCreated == null; n++)
+                {
+                    oWatcher.WaitForSysEvent();
+                }
+
+                Assert.Equal("alice", oConnected.User.Name);
+                Assert.Equal(oChange.Id, oSubmitted.Changeset.Id);
+                Assert.Equal("Edit a", oSubmitted.Changeset.Description);
+                Assert.Equal("Docs", oCreated.RepositoryName);
+            }
+        }
     }
 }

@@ -195,5 +195,18 @@ issue|1|43|BUG-7|1|99|10|2=Lost
             Assert.Equal("TSK-1", Assert.Single(Refs(oMain.IssuesByView(32))));
             Assert.Equal(3, oMain.Issues.ByView("Bugs").Count);
         }
+
+        [Fact]
+        public void AnIssuesChangesetIsTheSubmittedChangeThatNamesIt()
+        {
+            StandIn.Load(WorkspaceTests.Seed + "issuetype|1|Bug|BUG-%d|0|0|0|\nissue|1|40|BUG-1|1|0|10|\nissue|1|41|BUG-2|1|0|10|\n");
+            Workspace oWorkspace = WorkspaceTests.Open();
+            oWorkspace.UpdateToLatest(out _);
+            Changeset oChange = WorkspaceTests.SubmitEdit(oWorkspace, "fixed", "Fixes BUG-1");
+
+            Issues oIssues = oWorkspace.Repository.Issues;
+            Assert.Equal(oChange.Id, oIssues["BUG-1"].Changeset().Id);
+            Assert.Null(oIssues["BUG-2"].Changeset());
+        }
     }
 }

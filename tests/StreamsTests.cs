@@ -74,6 +74,7 @@ stream|1|3|2|Rel|Release
             Assert.Equal(1u, oEdit.ServerBaseRevision.Revision);
             Assert.Equal(2u, oEdit.ServerNewRevision.Revision);
             Assert.Equal(oChange.IdString, oEdit.ServerNewRevision.ChangeID);
+            Assert.Equal("text", oEdit.FileType.Type);
             Assert.Equal(1u, oStream.FileByPath("src/new.txt").HeadRevision);
             Assert.Null(oStream.FileByPath("src/none.txt"));
         }

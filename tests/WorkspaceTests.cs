@@ -13,6 +13,7 @@ server|meltatra-test|7001
 connection|1|meltatra-test|7001|alice|secret|1
 user|10|alice|secret|Alice||
 repos|1|Main|255
+filetype|0|text|Text|*.txt|u
 stream|1|2|0|Dev|Development
 file|1|2|a.txt|alpha
 file|1|2|src/b.txt|beta
