@@ -33,15 +33,13 @@ namespace MeltaTra.Tests
             Directory.CreateDirectory(Folder);
             string strPath = Path.Combine(Folder, "seed.txt");
             File.WriteAllText(strPath, strSeed.Replace("{dir}", Folder));
-            LoadSeedFunction fnLoad = Marshal.GetDelegateForFunctionPointer<LoadSeedFunction>(NativeLibrary.GetExport(s_hLibrary, "STUB_LoadSeed"));
-            Assert.Equal(1, fnLoad(strPath));
+            Assert.Equal(1, Export<LoadSeedFunction>("STUB_LoadSeed")(strPath));
         }
 
         /// <summary>Posts a system event that no SDK call causes (format: see STUB_PostSysEvent).</summary>
         public static void PostSysEvent(string strEvent)
         {
-            PostSysEventFunction fnPost = Export<PostSysEventFunction>("STUB_PostSysEvent");
-            Assert.Equal(1, fnPost(strEvent));
+            Assert.Equal(1, Export<PostSysEventFunction>("STUB_PostSysEvent")(strEvent));
         }
 
         /// <summary>A function of the stand-in that the client assembly does not reach, as a delegate.</summary>
