@@ -28,7 +28,6 @@ namespace MeltaTra.Client
             HandleExceptions();
             m_arrRepositories = new List<Repository>();
             LoadDetails();
-            m_nId = nId;
             m_bConnectOnUse = true;
         }
 
