@@ -9,6 +9,7 @@
 #include <cstdlib>
 #include <cstring>
 #include <fnmatch.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 State* g = nullptr;
@@ -131,6 +132,25 @@ Conn* needConn(void* hConnection)
         return nullptr;
     }
     return pConn;
+}
+
+Repos* needRepos(void* hConnection, unsigned nReposId)
+{
+    if (needConn(hConnection) == nullptr)
+        return nullptr;
+    Repos* pRepos = findRepos(nReposId);
+    if (pRepos == nullptr)
+        fail("No repository with id " + std::to_string(nReposId));
+    return pRepos;
+}
+
+void makeFolders(const std::string& strPath)
+{
+    for (size_t nPos = 1; nPos <= strPath.size(); nPos++)
+    {
+        if (nPos == strPath.size() || strPath[nPos] == '/')
+            mkdir(strPath.substr(0, nPos).c_str(), 0777);
+    }
 }
 
 Repos* findRepos(unsigned nReposId)

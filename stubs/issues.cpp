@@ -54,16 +54,6 @@ static size_t after(void** pnPos)
     return reinterpret_cast<size_t>(*pnPos);
 }
 
-static Repos* needRepos(void* hConnection, unsigned nReposId)
-{
-    if (!needConn(hConnection))
-        return nullptr;
-    Repos* pRepos = findRepos(nReposId);
-    if (pRepos == nullptr)
-        fail("No repository with id " + std::to_string(nReposId));
-    return pRepos;
-}
-
 static IssueRec* needIssue(Repos& oRepos, unsigned nIssueId)
 {
     IssueRec* pIssue = byId(oRepos.issues, nIssueId);
@@ -642,19 +632,9 @@ EXPORT TPCMReturnCode PCM_GetIssueChangeset(void* hConnection, unsigned nReposId
         const Change& oChange = *itChange;
         if (!names(oChange.strDesc, pIssue->strRef))
             continue;
-        memset(pt, 0, sizeof(*pt));
-        pt->nId = oChange.nId;
-        pt->strId = dup(oChange.strId);
-        pt->nRefNo = oChange.nId;
-        pt->nServerRefNo = oChange.nId;
-        pt->nStreamId = oChange.nStreamId;
-        pt->nMappingId = oChange.nMappingId;
-        pt->oTimestamp = toDate(oChange.tTime);
-        pt->strDescription = dup(oChange.strDesc);
-        pt->strBriefDescription = dup(oChange.strDesc.substr(0, oChange.strDesc.find('\n')));
-        pt->strClientName = dup(oChange.strClient);
-        pt->nItemCount = static_cast<unsigned>(oChange.items.size());
-        pt->bIsOurChange = oChange.strUser == as<Conn>(hConnection)->strUser;
+        ChangesetRow oRow = changesetRow(oChange);
+        oRow.bOurs = oChange.strUser == as<Conn>(hConnection)->strUser;
+        fill(oRow, pt);
         return pcmSuccess;
     }
     return pcmFailure;

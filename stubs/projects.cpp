@@ -114,13 +114,8 @@ typedef Query<StreamTypeRec> ItemQuery;
 
 static Repos* reposFor(void* hConnection, unsigned nReposId, Conn** ppConn)
 {
-    *ppConn = needConn(hConnection);
-    if (*ppConn == nullptr)
-        return nullptr;
-    Repos* pRepos = findRepos(nReposId);
-    if (pRepos == nullptr)
-        fail("Unknown repository " + std::to_string(nReposId));
-    return pRepos;
+    *ppConn = as<Conn>(hConnection);
+    return needRepos(hConnection, nReposId);
 }
 
 EXPORT void* PCM_CreateChildStreamTypesHandle(void* hConnection, unsigned nReposId, unsigned nParentId,

@@ -31,16 +31,6 @@
 
 #include <cstdlib>
 #include <fstream>
-#include <sys/stat.h>
-
-static void makeFolders(const std::string& strPath)
-{
-    for (size_t nPos = 1; nPos <= strPath.size(); nPos++)
-    {
-        if (nPos == strPath.size() || strPath[nPos] == '/')
-            mkdir(strPath.substr(0, nPos).c_str(), 0777);
-    }
-}
 
 static std::string unescape(const std::string& str)
 {

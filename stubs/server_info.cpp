@@ -422,17 +422,10 @@ EXPORT TPCMReturnCode PCM_GetCustomPropertyCount(void* hConnection, unsigned nRe
 
 // ---- Plug-in id mappings: per repository and type, 0 for an unmapped id ----
 
-static Repos* mappingRepos(void* hConnection, unsigned nReposId)
-{
-    if (!needConn(hConnection) || !knownRepos(nReposId, false))
-        return nullptr;
-    return findRepos(nReposId);
-}
-
 EXPORT unsigned PCM_GetPluginIDFromPureCMID(void* hConnection, unsigned nReposId, unsigned nPluginType, unsigned nId)
 {
     API_LOCK;
-    Repos* pRepos = mappingRepos(hConnection, nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     if (pRepos == nullptr)
         return 0;
     auto it = pRepos->pluginIds.find(std::make_pair(nPluginType, nId));
@@ -442,7 +435,7 @@ EXPORT unsigned PCM_GetPluginIDFromPureCMID(void* hConnection, unsigned nReposId
 EXPORT unsigned PCM_GetPureCMIDFromPluginID(void* hConnection, unsigned nReposId, unsigned nPluginType, unsigned nPluginId)
 {
     API_LOCK;
-    Repos* pRepos = mappingRepos(hConnection, nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     if (pRepos == nullptr)
         return 0;
     for (const auto& oEntry : pRepos->pluginIds)
@@ -456,7 +449,7 @@ EXPORT unsigned PCM_SetPluginIDForPureCMID(void* hConnection, unsigned nReposId,
     unsigned nPluginId)
 {
     API_LOCK;
-    Repos* pRepos = mappingRepos(hConnection, nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     if (pRepos == nullptr)
         return 0;
     if (nPluginId == 0)

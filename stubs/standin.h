@@ -336,6 +336,7 @@ time_t fromDate(const TDateTime& t);
 unsigned nextId();
 std::vector<std::string> split(const std::string& str, char cSep);
 std::vector<unsigned> splitIds(const std::string& str);
+void makeFolders(const std::string& strPath);         // the folder and its parents
 
 // Records an error that PCM_GetErrorStatus hands over once; returns tRet for convenience.
 TPCMReturnCode fail(const std::string& strMessage, TPCMReturnCode tRet = pcmFailure);
@@ -346,6 +347,8 @@ template <class T> T* as(void* p)
 }
 // The connection behind a handle if it is connected; otherwise records the error and gives null.
 Conn* needConn(void* hConnection);
+// The repository with this id, on a connected connection; otherwise records the error and gives null.
+Repos* needRepos(void* hConnection, unsigned nReposId);
 Repos* findRepos(unsigned nReposId);
 Repos* findRepos(const std::string& strName);
 Stream* findStream(Repos& oRepos, unsigned nStreamId);
@@ -404,5 +407,7 @@ struct ChangesetRow
 struct ChangeItemRow { unsigned nChangeId; std::string strChangeId; ItemRec oItem; };
 // The row of a submitted change (streams.cpp).
 ChangesetRow changesetRow(const Change& oChange);
+// Fills the changeset record from a row (streams.cpp).
+void fill(const ChangesetRow& oRow, TChangeset* pt);
 // The rows of a change's items, numbered from 1 (streams.cpp).
 std::vector<ChangeItemRow> changeItemRows(unsigned nChangeId, const std::string& strChangeId, const std::vector<ItemRec>& arrItems);

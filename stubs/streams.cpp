@@ -4,14 +4,6 @@
 // A revision row of a stream file query, with the id string of the change that made it.
 struct RevRow { Revision oRev; unsigned nFileId; std::string strChangeId; };
 
-static Repos* needRepos(unsigned nReposId)
-{
-    Repos* pRepos = findRepos(nReposId);
-    if (pRepos == nullptr)
-        fail("No repository with id " + std::to_string(nReposId));
-    return pRepos;
-}
-
 static Stream* needStream(Repos& oRepos, unsigned nStreamId)
 {
     Stream* pStream = findStream(oRepos, nStreamId);
@@ -46,7 +38,7 @@ std::vector<ChangeItemRow> changeItemRows(unsigned nChangeId, const std::string&
     return arrRows;
 }
 
-static void fill(const ChangesetRow& o, TChangeset* pt)
+void fill(const ChangesetRow& o, TChangeset* pt)
 {
     pt->nId = o.nId;
     pt->strId = dup(o.strId);
@@ -175,18 +167,14 @@ static TPCMReturnCode streamAt(Repos& oRepos, size_t nIndex, void** pnPos, TStre
 EXPORT TPCMReturnCode PCM_GetFirstStream(void* hConnection, unsigned nReposId, void** pnPos, TStream* ptStream)
 {
     API_LOCK;
-    if (!needConn(hConnection))
-        return pcmFailure;
-    Repos* pRepos = needRepos(nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     return pRepos ? streamAt(*pRepos, 0, pnPos, ptStream) : pcmFailure;
 }
 
 EXPORT TPCMReturnCode PCM_GetNextStream(void* hConnection, unsigned nReposId, void** pnPos, TStream* ptStream)
 {
     API_LOCK;
-    if (!needConn(hConnection))
-        return pcmFailure;
-    Repos* pRepos = needRepos(nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     return pRepos ? streamAt(*pRepos, reinterpret_cast<size_t>(*pnPos), pnPos, ptStream) : pcmFailure;
 }
 
@@ -194,18 +182,14 @@ EXPORT TPCMReturnCode PCM_GetNextStream(void* hConnection, unsigned nReposId, vo
 EXPORT TPCMReturnCode PCM_RefreshStreams(void* hConnection, unsigned nReposId)
 {
     API_LOCK;
-    if (!needConn(hConnection))
-        return pcmFailure;
-    return needRepos(nReposId) ? pcmSuccess : pcmFailure;
+    return needRepos(hConnection, nReposId) ? pcmSuccess : pcmFailure;
 }
 
 EXPORT TPCMReturnCode PCM_GetStreamFile(void* hConnection, unsigned nReposId, unsigned nStreamId, const char* pszRelativePath,
     TPCMStreamFile* ptFile)
 {
     API_LOCK;
-    if (!needConn(hConnection))
-        return pcmFailure;
-    Repos* pRepos = needRepos(nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     Stream* pStream = pRepos ? needStream(*pRepos, nStreamId) : nullptr;
     if (pStream == nullptr)
         return pcmFailure;
@@ -233,9 +217,7 @@ EXPORT TPCMReturnCode PCM_GetStreamFile(void* hConnection, unsigned nReposId, un
 EXPORT void* PCM_CreateStreamFileRevQueryHandle(void* hConnection, unsigned nReposId, unsigned nStreamId, unsigned nFileId)
 {
     API_LOCK;
-    if (!needConn(hConnection))
-        return nullptr;
-    Repos* pRepos = needRepos(nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     Stream* pStream = pRepos ? needStream(*pRepos, nStreamId) : nullptr;
     if (pStream == nullptr)
         return nullptr;
@@ -283,9 +265,7 @@ EXPORT void PCM_DestroyStreamFileRevQueryHandle(void* hQuery)
 // A query over the repository's submitted changes that pass the test.
 template <class F> static void* changesQuery(void* hConnection, unsigned nReposId, F fnTake)
 {
-    if (!needConn(hConnection))
-        return nullptr;
-    Repos* pRepos = needRepos(nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     if (pRepos == nullptr)
         return nullptr;
     Query<ChangesetRow>* pQuery = new Query<ChangesetRow>();
@@ -299,9 +279,7 @@ template <class F> static void* changesQuery(void* hConnection, unsigned nReposI
 EXPORT void* PCM_CreateChangesetsQueryHandle(void* hConnection, unsigned nReposId, unsigned nStreamId)
 {
     API_LOCK;
-    if (!needConn(hConnection))
-        return nullptr;
-    Repos* pRepos = needRepos(nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     if (pRepos == nullptr || needStream(*pRepos, nStreamId) == nullptr)
         return nullptr;
     return changesQuery(hConnection, nReposId, [&](const Change& oChange) { return oChange.nStreamId == nStreamId; });
@@ -355,9 +333,7 @@ EXPORT TPCMReturnCode PCM_GetChangesetCount(void* hConnection, void* hQuery, uns
 EXPORT void* PCM_CreateChangeQueryHandle(void* hConnection, unsigned nReposId, const char* pszChangeId)
 {
     API_LOCK;
-    if (!needConn(hConnection))
-        return nullptr;
-    Repos* pRepos = needRepos(nReposId);
+    Repos* pRepos = needRepos(hConnection, nReposId);
     if (pRepos == nullptr)
         return nullptr;
     std::string strId = pszChangeId ? pszChangeId : "";

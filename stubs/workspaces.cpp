@@ -47,15 +47,6 @@ static bool isDir(const std::string& strPath)
     return stat(strPath.c_str(), &oStat) == 0 && S_ISDIR(oStat.st_mode);
 }
 
-static void makeFolders(const std::string& strPath)
-{
-    for (size_t nPos = 1; nPos <= strPath.size(); nPos++)
-    {
-        if (nPos == strPath.size() || strPath[nPos] == '/')
-            mkdir(strPath.substr(0, nPos).c_str(), 0777);
-    }
-}
-
 static bool readFile(const std::string& strPath, std::string& strContent)
 {
     std::ifstream oFile(strPath, std::ios::binary);
