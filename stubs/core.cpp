@@ -53,6 +53,11 @@ void ensureLoaded()
 
 // ---- Helpers ----
 
+std::string text(const char* psz)
+{
+    return psz ? psz : "";
+}
+
 char* dup(const std::string& str)
 {
     char* psz = static_cast<char*>(malloc(str.size() + 1));

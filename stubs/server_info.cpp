@@ -3,11 +3,6 @@
 // plug-in id mappings.
 #include "standin.h"
 
-static std::string text(const char* psz)
-{
-    return psz ? psz : "";
-}
-
 // A repository id names a repository; with bGlobal, 0 stands for the server-wide records.
 static bool knownRepos(unsigned nReposId, bool bGlobal)
 {

@@ -330,6 +330,7 @@ bool loadSeed(const std::string& strPath);
 
 // ---- Helpers (core.cpp) ----
 
+std::string text(const char* psz);                   // "" for a null string
 char* dup(const std::string& str);                // malloc'd copy: the marshaller frees it
 TDateTime toDate(time_t t);
 time_t fromDate(const TDateTime& t);

@@ -5,11 +5,6 @@
 
 static const size_t c_nGroupSlots = sizeof(TUser::anGroupId) / sizeof(unsigned);
 
-static std::string text(const char* psz)
-{
-    return psz ? psz : "";
-}
-
 static void fillUser(const User& oUser, TUser* pt)
 {
     pt->nId = oUser.nId;
