@@ -690,27 +690,12 @@ EXPORT TPCMReturnCode PCM_WaitForSysEvent(void* hConnection, TSysEvent* ptEvent)
     // About a second at most, so that a plug-in thread also sees its requests.
     g_eventsChanged.wait_for(oLock, std::chrono::seconds(1), [&]
     {
-        return s_conns.count(pConn) == 0 || !pConn->events.empty() || pConn->bWake || !pConn->bConnected;
+        return s_conns.count(pConn) == 0 || !pConn->events.empty() || !pConn->bConnected;
     });
     if (s_conns.count(pConn) == 0 || !pConn->bConnected || pConn->events.empty())
-    {
-        if (s_conns.count(pConn))
-            pConn->bWake = false;
         return pcmNoMore;
-    }
     fillSysEvent(pConn->events.front(), ptEvent);
     pConn->events.pop_front();
-    return pcmSuccess;
-}
-
-EXPORT TPCMReturnCode PCM_WakeUpSysEvents(void* hConnection)
-{
-    API_LOCK;
-    Conn* pConn = as<Conn>(hConnection);
-    if (pConn == nullptr)
-        return fail("Invalid connection handle");
-    pConn->bWake = true;
-    g_eventsChanged.notify_all();
     return pcmSuccess;
 }
 

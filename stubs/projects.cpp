@@ -216,18 +216,6 @@ EXPORT TPCMReturnCode PCM_GetNextStreamType(void* hConnection, void* hQuery, TSt
     return rowAt(hConnection, hQuery, false, ptItem);
 }
 
-EXPORT TPCMReturnCode PCM_GetStreamTypeCount(void* hConnection, void* hQuery, unsigned* pnCount)
-{
-    API_LOCK;
-    ItemQuery* pQuery = as<ItemQuery>(hQuery);
-    if (needConn(hConnection) == nullptr)
-        return pcmFailure;
-    if (pQuery == nullptr)
-        return fail("Invalid project item query handle");
-    *pnCount = static_cast<unsigned>(pQuery->rows.size());
-    return pcmSuccess;
-}
-
 // Adds the item under the query's repository; the new ids are written back into the record.
 EXPORT TPCMReturnCode PCM_CreateStreamType(void* hConnection, void* hQuery, TStreamType* ptItem)
 {
@@ -264,8 +252,8 @@ EXPORT TPCMReturnCode PCM_CreateStreamType(void* hConnection, void* hQuery, TStr
     if (oItem.bCreateNewStream)
     {
         // A new stream under the parent item's stream, holding the files of the item that
-        // nStreamParentId names.
-        StreamTypeRec* pCloneFrom = oItem.nStreamParentId ? findItem(*pRepos, oItem.nStreamParentId) : nullptr;
+        // nStreamParentId names, or else those of the parent item's stream.
+        StreamTypeRec* pCloneFrom = oItem.nStreamParentId ? findItem(*pRepos, oItem.nStreamParentId) : pParent;
         oItem.nStreamId = createStream(*pRepos, pParent ? pParent->nStreamId : 0, oItem.strName, oItem.strDesc,
             pCloneFrom ? pCloneFrom->nStreamId : 0, pConn->strUser).nId;
     }

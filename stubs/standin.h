@@ -181,7 +181,6 @@ struct Conn : Handle
     unsigned nUserId = 0;                  // the connected user, 0 for a plug-in
     size_t nSession = 0;                   // index into g_sessions while connected
     std::deque<SysEvent> events;           // system events waiting for PCM_WaitForSysEvent
-    bool bWake = false;                    // set by PCM_WakeUpSysEvents
     size_t nClientPos = 0;                 // cursor of the client connection enumeration
 };
 

@@ -455,18 +455,6 @@ EXPORT TPCMReturnCode PCM_GetWSFolderFile(void* hFolder, const char* pszPath, TW
     return pcmSuccess;
 }
 
-EXPORT TPCMReturnCode PCM_GetWSFileStatus(void* hFolder, const char* pszPath, unsigned* pnStatus)
-{
-    API_LOCK;
-    Workspace* pWs = nullptr;
-    std::string strRel;
-    TPCMReturnCode tRet = folderFile(hFolder, pszPath, pWs, strRel);
-    unsigned nHeadRev = 0;
-    if (tRet == pcmSuccess)
-        *pnStatus = fileStatus(*pWs, strRel, nHeadRev);
-    return tRet;
-}
-
 EXPORT TPCMReturnCode PCM_ReleaseWSFile(void* hFile)
 {
     API_LOCK;

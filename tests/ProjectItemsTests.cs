@@ -33,9 +33,11 @@ item|1|10|7|3|1|Released|10|0
 item|1|11|7|3|0|Bob's task|11|0
 item|1|12|0|2|0|Loose|10|3
 item|1|13|4|2|0|Hotfix|10|1
+item|1|14|2|1|0|0.9|10|0
+item|1|15|14|2|0|Patch|10|0
 ";
 
-        private static Repository Main()
+        private static Repository MainRepository()
         {
             StandIn.Load(Seed);
             return ConnectionFactory.Default.Repositories["Main"];
@@ -54,12 +56,12 @@ item|1|13|4|2|0|Hotfix|10|1
         [Fact]
         public void TheProjectTreeGivesEachItemItsOwnClass()
         {
-            Repository oRepos = Main();
+            Repository oRepos = MainRepository();
 
             Assert.Equal(new[] { "Archive" }, Names(oRepos.ProjectFolders));
             Assert.Equal(new[] { "Product" }, Names(oRepos.Projects));
             Assert.Equal(new[] { "Old Product", "Product" }, Names(oRepos.ProjectsRecursive));
-            Assert.Equal(2, oRepos.ProjectChildren(oRepos.ProjectItemById(3), 976 | 32768, 0).Count);
+            Assert.Equal(new[] { "1.0", "Drafts" }, Names(oRepos.ProjectChildren(oRepos.ProjectItemById(3), 976 | 32768, 0)));
 
             Assert.IsType<ProjectFolder>(oRepos.ProjectItemById(1));
             Assert.IsType<Project>(oRepos.ProjectItemById(2));
@@ -71,13 +73,14 @@ item|1|13|4|2|0|Hotfix|10|1
             Assert.Equal("Product", oTask.Project.Name);
             Assert.True(((Feature)oTask.Parent).IsFolder());
             Assert.False(((Feature)oRepos.ProjectItemById(6)).IsFolder());
+            Assert.Equal("Old Product", oRepos.ProjectItemById(15).Project.Name);
             Assert.Null(oRepos.ProjectItemById(99));
         }
 
         [Fact]
         public void MyTasksListsTheActiveTasksOfTheUserAndOfItsGroups()
         {
-            Repository oRepos = Main();
+            Repository oRepos = MainRepository();
 
             Assert.Equal(new[] { "Write tests" }, Names(oRepos.MyTasks(false)));
             Assert.Equal(new[] { "Write tests", "Review" }, Names(oRepos.MyTasks(true)));
@@ -86,7 +89,7 @@ item|1|13|4|2|0|Hotfix|10|1
         [Fact]
         public void AddedFoldersVersionsAndFeaturesAreFoundAgain()
         {
-            Repository oRepos = Main();
+            Repository oRepos = MainRepository();
             Project oProduct = (Project)oRepos.ProjectItemById(3);
 
             ProjectFolder oFolder = oRepos.ProjectFolders.AddFolder("Labs");
@@ -111,7 +114,7 @@ item|1|13|4|2|0|Hotfix|10|1
         [Fact]
         public void CompleteAndMergePutsTheFeaturesFilesInItsParentsStream()
         {
-            Repository oRepos = Main();
+            Repository oRepos = MainRepository();
 
             Assert.Equal(SDK.TPCMReturnCode.pcmFailure, ((Feature)oRepos.ProjectItemById(7)).CompleteAndMerge());
             Assert.Equal(SDK.TPCMReturnCode.pcmFailure, ((Feature)oRepos.ProjectItemById(12)).CompleteAndMerge());
@@ -126,6 +129,11 @@ item|1|13|4|2|0|Hotfix|10|1
             Assert.DoesNotContain("Login", Names(oRepos.ProjectChildren(oRepos.ProjectItemById(4), 962, 0)));
 
             Assert.Equal(new[] { "1.0", "Hotfix" }, Names(oMerge.LinkedProjectItems));
+
+            // A feature completed straight after it is added leaves its version's files in place.
+            Feature oNew = ((Version)oRepos.ProjectItemById(4)).Features.AddFeature("Telemetry");
+            Assert.Equal(SDK.TPCMReturnCode.pcmSuccess, oNew.CompleteAndMerge());
+            Assert.NotNull(oParent.FileByPath("src/login.txt"));
         }
     }
 }

@@ -68,8 +68,6 @@ policy|30|locks|Exclusive locks|no|0
             Assert.Null(oRepositories.CreateNew("Docs"));
             Assert.Equal(2, oRepositories.Count);
 
-            oDocs.Refresh();
-            ConnectionFactory.RefreshRepositories();
             Assert.Equal(new[] { "Main", "Docs" }, oRepositories.Cast<Repository>().Select(o => o.Name));
         }
 

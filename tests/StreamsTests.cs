@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using MeltaTra.Client;
 using Xunit;
 
@@ -73,9 +74,8 @@ stream|1|3|2|Rel|Release
             Assert.Equal(SDK.TPCMChangeItemType.pcmEdit, oEdit.Type);
             Assert.Equal(1u, oEdit.ServerBaseRevision.Revision);
             Assert.Equal(2u, oEdit.ServerNewRevision.Revision);
-            Assert.Equal(oChange.IdString, oEdit.ServerNewRevision.ChangeID);
             Assert.Equal("text", oEdit.FileType.Type);
-            Assert.Equal(1u, oStream.FileByPath("src/new.txt").HeadRevision);
+            Assert.Equal(1u, Assert.Single(oStream.FileByPath("src/new.txt").Revisions.Cast<StreamFileRev>()).Revision);
             Assert.Null(oStream.FileByPath("src/none.txt"));
         }
     }

@@ -162,7 +162,7 @@ workspace|20|1|2|{dir}/ws|Dev workspace
                 Assert.Equal(TWSTxnResult.Success, oTxn.UndoCheckoutFile("src/c.txt"));
                 oTxn.Commit();
             }
-            Assert.Equal(2u, oWorkspace.Stream.FileByPath("src/b.txt").HeadRevision);
+            Assert.NotNull(oWorkspace.Stream.FileByPath("src/b.txt").Revisions.ByRevision(2));
             Assert.Equal("gamma", File.ReadAllText(OnDisk("src/c.txt")));
             DateTime tDate = new DateTime(2020, 1, 2, 3, 4, 5);
             Assert.True(oWorkspace.LocalChangesets.Default.SubmitAsImport("import", "bob", tDate));
@@ -172,7 +172,7 @@ workspace|20|1|2|{dir}/ws|Dev workspace
             Assert.Equal(tDate, oLast.Timestamp);
             Assert.Empty(oWorkspace.LocalChangesets.Default.Items);
             Assert.Equal(0u, oWorkspace.File("a.txt").StatusFlags);
-            Assert.Equal(2u, oWorkspace.Stream.FileByPath("a.txt").HeadRevision);
+            Assert.NotNull(oWorkspace.Stream.FileByPath("a.txt").Revisions.ByRevision(2));
             Assert.True(oWorkspace.CheckConsistency());
         }
 
@@ -189,7 +189,7 @@ workspace|20|1|2|{dir}/ws|Dev workspace
             Assert.True(oWorkspace.Delete(true, false));
             Assert.False(File.Exists(OnDisk("a.txt")) || Directory.Exists(OnDisk("src")));
             Assert.Equal("Invalid workspace", Assert.Throws<EClientError>(() => oWorkspace.ManagesPath(OnDisk("a.txt"))).Message);
-            oWorkspace.Repository.RefreshWorkspaces();
+            ConnectionFactory.RefreshRepositories();
             Assert.Null(ConnectionFactory.WorkspaceForID(20));
         }
     }

@@ -163,18 +163,6 @@ namespace MeltaTra.Client
             get { return (m_oParent != null) ? m_oParent.Id : 0; }
         }
 
-        /// <summary>The number of items.</summary>
-        public int Count
-        {
-            get
-            {
-                uint nCount = 0;
-                SDK.PCM_GetStreamTypeCount(Repository.Connection.Handle, GetQueryHandle(), ref nCount);
-                Repository.Connection.HandleExceptions();
-                return (int)nCount;
-            }
-        }
-
         /// <summary>Returns the item with this id, or null.</summary>
         public ProjectItem ById(uint nId)
         {

@@ -114,7 +114,7 @@ namespace MeltaTra.Client
                 ProjectItem oParentItem = null;
                 if (tStreamType.nProjectId > 0)
                 {
-                    oParentItem = Projects.ById(tStreamType.nProjectId);
+                    oParentItem = ProjectsRecursive.ById(tStreamType.nProjectId);
                 }
                 if (tStreamType.nParentId > 0)
                 {

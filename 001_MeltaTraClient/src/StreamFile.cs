@@ -20,12 +20,6 @@ namespace MeltaTra.Client
             get { return m_tFile.nId; }
         }
 
-        /// <summary>The latest revision number of this file.</summary>
-        public uint HeadRevision
-        {
-            get { return m_tFile.nHeadRev; }
-        }
-
         /// <summary>The stream of this file.</summary>
         public Stream Stream
         {

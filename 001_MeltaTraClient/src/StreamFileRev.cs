@@ -17,11 +17,5 @@ namespace MeltaTra.Client
         {
             get { return m_tRev.nRevision; }
         }
-
-        /// <summary>The id of the change that made this revision.</summary>
-        public string ChangeID
-        {
-            get { return m_tRev.pszChangeID; }
-        }
     }
 }
