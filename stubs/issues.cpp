@@ -297,10 +297,11 @@ EXPORT TPCMReturnCode PCM_GetIssueViewByName(void* hConnection, unsigned nReposI
     std::string strName = pszName ? pszName : "";
     void* pPos = nullptr;
     TPCMReturnCode tRet = fillView(walk(pRepos->views, 0, &pPos, [&](const IssueViewRec& o) { return o.strName == strName; }), pt);
+    if (tRet != pcmNoMore)
+        return tRet;
     // A name that no view has gives an empty record, id 0, which the caller reads as no such view.
-    if (tRet == pcmNoMore)
-        *pt = TIssueView();
-    return tRet == pcmNoMore ? pcmSuccess : tRet;
+    *pt = TIssueView();
+    return pcmSuccess;
 }
 
 // ---- Issue queries ----
