@@ -194,7 +194,7 @@ issue|1|43|BUG-7|1|99|10|2=Lost
             Assert.Equal(3, oBugs.Count);
             Assert.Equal("TSK-1", Assert.Single(Refs(oMain.IssuesByView(32))));
             Assert.Equal(3, oMain.Issues.ByView("Bugs").Count);
-            Assert.NotNull(oMain.Issues.ByView("No such view"));
+            Assert.Empty(oMain.Issues.ByView("No such view"));
         }
 
         [Fact]

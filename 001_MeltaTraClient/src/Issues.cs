@@ -274,6 +274,8 @@ namespace MeltaTra.Client
 		/// <returns>IssuetEmums to handle enumerating through issues</returns>
 		public IEnumerator GetEnumerator()
 		{
+			if (m_oRepository == null)
+				return new IssueEnum();
 			// The enumerator destroys the query handle it receives, so the collection hands its
 			// handle over and makes a new one when it next needs one.
 			IntPtr tHandle = IssueQueryHandle;
