@@ -412,14 +412,20 @@ EXPORT TPCMReturnCode PCM_GetWSFolder(void* hWorkspace, const char* pszPath, int
     return pcmSuccess;
 }
 
+// Deletes a handle of type T, or fails with strError when the handle is not one.
+template <class T> static TPCMReturnCode release(void* h, const char* strError)
+{
+    T* p = as<T>(h);
+    if (p == nullptr)
+        return fail(strError);
+    delete p;
+    return pcmSuccess;
+}
+
 EXPORT TPCMReturnCode PCM_ReleaseWSFolder(void* hFolder)
 {
     API_LOCK;
-    WSFolderH* pFolder = as<WSFolderH>(hFolder);
-    if (pFolder == nullptr)
-        return fail("Invalid workspace folder handle");
-    delete pFolder;
-    return pcmSuccess;
+    return release<WSFolderH>(hFolder, "Invalid workspace folder handle");
 }
 
 // The controlled file at a path: a bare name inside the folder, or a path relative to the root, or absolute.
@@ -458,11 +464,7 @@ EXPORT TPCMReturnCode PCM_GetWSFolderFile(void* hFolder, const char* pszPath, TW
 EXPORT TPCMReturnCode PCM_ReleaseWSFile(void* hFile)
 {
     API_LOCK;
-    WSFileH* pFile = as<WSFileH>(hFile);
-    if (pFile == nullptr)
-        return fail("Invalid workspace file handle");
-    delete pFile;
-    return pcmSuccess;
+    return release<WSFileH>(hFile, "Invalid workspace file handle");
 }
 
 EXPORT TPCMReturnCode PCM_WSUpdateToLatest(void* hWorkspace)
@@ -569,11 +571,7 @@ EXPORT void* PCM_CreateWSTransaction(void* hWorkspace)
 EXPORT TPCMReturnCode PCM_DestroyWSTransaction(void* hTxn)
 {
     API_LOCK;
-    WSTxn* pTxn = as<WSTxn>(hTxn);
-    if (pTxn == nullptr)
-        return fail("Invalid transaction handle");
-    delete pTxn;
-    return pcmSuccess;
+    return release<WSTxn>(hTxn, "Invalid transaction handle");
 }
 
 EXPORT TPCMReturnCode PCM_CommitWSTransaction(void* hTxn)
