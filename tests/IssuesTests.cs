@@ -92,6 +92,8 @@ issue|1|43|BUG-7|1|99|10|2=Lost
             Assert.False(oSeverity.Validate("6", ref strError));
             Assert.Equal("Field 'Severity' must be between '1' and '5'\n", strError);
             Assert.True(oSeverity.Validate("5", ref strError));
+            Assert.False(oSeverity.Validate("99999999999", ref strError));
+            Assert.Equal("Field 'Severity' must be between '1' and '5'\n", strError);
         }
 
         [Fact]
@@ -129,12 +131,13 @@ issue|1|43|BUG-7|1|99|10|2=Lost
         [Fact]
         public void CreatingAndUpdatingKeepToTheCreationActionAndThePendingValues()
         {
-            StandIn.Load(Seed);
+            StandIn.Load(Seed + "issuetype|3|Note|NOTE-%d|300|0|0|\naction|300|3|Create|Create|0|0||21|||0|0\n");
             Connection oConn = ConnectionFactory.Default;
             Repository oMain = oConn.Repositories.ByName("Main");
             IssueType oBug = oConn.IssueTypes.ByName("Bug");
 
             Assert.Null(oMain.Issues.Add(oBug, oMain, new UserOrGroup(12, oConn), "", 0));
+            Assert.Null(oMain.Issues.Add(oConn.IssueTypes.ByName("Note"), oMain, null, "", 0));
             Issue oNew = oMain.Issues.Add(oBug, oMain, new UserOrGroup(11, oConn), "", 0);
             oNew.AddIssueValueForUpdate(new IssueValue(1, "4"));
             Assert.False(oNew.UpdateIssueValues());
@@ -195,6 +198,7 @@ issue|1|43|BUG-7|1|99|10|2=Lost
             Assert.Equal("TSK-1", Assert.Single(Refs(oMain.IssuesByView(32))));
             Assert.Equal(3, oMain.Issues.ByView("Bugs").Count);
             Assert.Empty(oMain.Issues.ByView("No such view"));
+            Assert.Equal(0, oMain.Issues.ByView("No such view").Count);
         }
 
         [Fact]

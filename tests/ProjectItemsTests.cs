@@ -62,6 +62,7 @@ item|1|15|14|2|0|Patch|10|0
             Assert.Equal(new[] { "Product" }, Names(oRepos.Projects));
             Assert.Equal(new[] { "Old Product", "Product" }, Names(oRepos.ProjectsRecursive));
             Assert.Equal(new[] { "1.0", "Drafts" }, Names(oRepos.ProjectChildren(oRepos.ProjectItemById(3), 976 | 32768, 0)));
+            Assert.Equal(new[] { "1.0", "Login", "Backlog", "Hotfix", "Drafts" }, Names(oRepos.ProjectChildren(oRepos.ProjectItemById(3), 976 | 32768 | 2, SDK.StreamDataRecurse)));
 
             Assert.IsType<ProjectFolder>(oRepos.ProjectItemById(1));
             Assert.IsType<Project>(oRepos.ProjectItemById(2));

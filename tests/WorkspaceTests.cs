@@ -186,7 +186,10 @@ workspace|20|1|2|{dir}/ws|Dev workspace
             Assert.Null(ConnectionFactory.WorkspaceForPath(Path.Combine(StandIn.Folder, "elsewhere")));
 
             oWorkspace.UpdateToLatest(out _);
+            Assert.Null(oWorkspace.File("missing/x.txt"));
+            WorkspaceTxn oTxn = oWorkspace.BeginTransaction();
             Assert.True(oWorkspace.Delete(true, false));
+            Assert.Equal("Invalid workspace", Assert.Throws<EClientError>(() => oTxn.Commit()).Message);
             Assert.False(File.Exists(OnDisk("a.txt")) || Directory.Exists(OnDisk("src")));
             Assert.Equal("Invalid workspace", Assert.Throws<EClientError>(() => oWorkspace.ManagesPath(OnDisk("a.txt"))).Message);
             ConnectionFactory.RefreshRepositories();

@@ -116,7 +116,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
@@ -125,7 +125,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				return null;
+				return this;
 			}
 		}
 

@@ -109,27 +109,28 @@ namespace MeltaTra.Client
 				if (m_oWorkspace == null)
 				{
 					// null string for changes for repository
-					if (m_oStream == null)
+					Stream oStream = m_oStream;
+					if (oStream == null)
 					{
 						// Check if already cached...
 						if (m_mapStreams.ContainsKey(tLocalChangeset.nStreamId))
 						{
-							m_oStream = m_mapStreams[tLocalChangeset.nStreamId];
+							oStream = m_mapStreams[tLocalChangeset.nStreamId];
 						}
 						// Otherwise look it up
 						else if (m_oRepository != null)	// Not sure how we could have neither...
 						{
-							m_oStream = m_oRepository.Streams.ById(tLocalChangeset.nStreamId);
-							if (m_oStream != null)
+							oStream = m_oRepository.Streams.ById(tLocalChangeset.nStreamId);
+							if (oStream != null)
 							{
 								// Only found streams are cached. An unknown id leaves the stream
 								// null.
-								m_mapStreams.Add(tLocalChangeset.nStreamId, m_oStream);
+								m_mapStreams.Add(tLocalChangeset.nStreamId, oStream);
 							}
 						}
 					}
 
-					m_oCurrent = new SubmittedChangeset(tLocalChangeset, m_oStream);
+					m_oCurrent = new SubmittedChangeset(tLocalChangeset, oStream);
 				}
 				else
 				{

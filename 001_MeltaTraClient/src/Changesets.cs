@@ -224,7 +224,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
@@ -233,7 +233,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				return null;
+				return this;
 			}
 		}
 

@@ -42,7 +42,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 
@@ -50,7 +50,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				return null;
+				return this;
 			}
 		}
 		//=========================================================================

@@ -283,10 +283,10 @@ namespace MeltaTra.Client
 						// Make sure we have more than an empty string before testing for min / max
 						if (strValue.Length > 0)
 						{
-							int nValue = Int32.Parse(strValue);
+							int nValue;
 							// Both bounds are inclusive. With MinValue 1 and MaxValue 10, "10"
-							// passes and "11" fails.
-							if (nValue < MinValue || nValue > MaxValue)
+							// passes and "11" fails; a value past the 32-bit range fails too.
+							if (!Int32.TryParse(strValue, out nValue) || nValue < MinValue || nValue > MaxValue)
 							{
 								strErrorMsg = "Field '" + Name + "' must be between '"
 									+ MinValue + "' and '" + MaxValue + "'\n";

@@ -316,7 +316,7 @@ namespace MeltaTra.Client
         {
             get 
             {
-                return true;
+                return false;
             }
         }
 
@@ -324,7 +324,7 @@ namespace MeltaTra.Client
         {
             get 
             {
-                return null;
+                return this;
             }
         }
 

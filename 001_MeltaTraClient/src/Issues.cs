@@ -65,6 +65,8 @@ namespace MeltaTra.Client
 
 			if (oUser == null)
 			{
+				if (oAction.ValidEndUsers.Count == 0)
+					return null;
 				oUser = oAction.ValidEndUsers[0];
 			}
 			else
@@ -229,6 +231,8 @@ namespace MeltaTra.Client
 		{
 			get
 			{
+				if (m_oRepository == null)
+					return 0;
 				lock (m_oRepository.Connection)
 				{
 					uint nCount = 0;
@@ -255,17 +259,16 @@ namespace MeltaTra.Client
 		/// </summary>
 		public bool IsSynchronized
 		{
-			// This returns true on the basis that the members lock the connection, while SyncRoot
-			// returns null.
+			// This returns true on the basis that the members lock the connection.
 			get { return true; }	// lock()ing the connection should guarantee the object is synchronized i think.
 		}
 
 		/// <summary>
-		/// Always null.
+		/// The collection itself.
 		/// </summary>
 		public object SyncRoot
 		{
-			get { return null; }
+			get { return this; }
 		}
 
 		/// <summary>

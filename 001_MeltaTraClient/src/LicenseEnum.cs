@@ -184,7 +184,7 @@ namespace MeltaTra.Client
         {
             get
             {
-                return true;
+                return false;
             }
         }
 
@@ -192,7 +192,7 @@ namespace MeltaTra.Client
         {
             get
             {
-                return null;
+                return this;
             }
         }
 

@@ -30,12 +30,15 @@ namespace MeltaTra.Client
 		}
 		public object SyncRoot
 		{
-			get { return null; }
+			get { return s_arrConnections; }
 		}
 		public IEnumerator GetEnumerator()
 		{
 			LoadConnections ();
-			return s_arrConnections.GetEnumerator ();
+			// A copy, so that a Shutdown or Refresh on another thread does not clear the list
+			// under the enumeration.
+			lock (s_arrConnections)
+				return new List<Connection> (s_arrConnections).GetEnumerator ();
 		}
 		public static ConnectionFactory All
 		{

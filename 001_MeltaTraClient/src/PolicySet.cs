@@ -309,11 +309,12 @@ namespace MeltaTra.Client
         }
 
         /// <summary>
-        /// Appends to m_arrPolicies; the loaded flag is set only after both checks pass, so an
-        /// error leaves it false and a later call loads and appends again.
+        /// Fills m_arrPolicies afresh; the loaded flag is set only after both checks pass, so an
+        /// error leaves it false and a later call loads the list again.
         /// </summary>
         private void LoadPolicies()
         {
+            m_arrPolicies.Clear();
             SDK.TPCMReturnCode nRet;
             SDK.TPolicy oPolicy;
             oPolicy = new SDK.TPolicy();
@@ -374,7 +375,7 @@ namespace MeltaTra.Client
         {
             get
             {
-                return true;
+                return false;
             }
         }
 
@@ -382,7 +383,7 @@ namespace MeltaTra.Client
         {
             get
             {
-                return null;
+                return this;
             }
         }
 

@@ -321,11 +321,11 @@ namespace MeltaTra.Client
             lock(m_arrStreams)
             {
                 m_arrStreams.Clear();
+                // The flag is cleared with the list, so the next StreamArray access reloads it,
+                // even when the server refresh below reports an error.
+                m_bLoadedStreams = false;
                 SDK.PCM_RefreshStreams(m_oConnection.Handle, m_nId);
                 m_oConnection.HandleExceptions();
-                // The flag is cleared only after the server refresh, so the next StreamArray
-                // access reloads from fresh server data.
-                m_bLoadedStreams = false;
             }
         }
 

@@ -148,7 +148,7 @@ namespace MeltaTra.Client
         /// a cast when passed there.
         /// </summary>
         public const uint StreamDataRecurseNone = 0;
-        public const uint StreamDataRecurse = 0;
+        public const uint StreamDataRecurse = (uint)TStreamDataGetOption.pcmRecurseActive;
 
         public enum TStreamDataType : int
         {

@@ -127,7 +127,7 @@ namespace MeltaTra.Client
                 UserOrGroup oUserOrGroup = oAction.ValidOperators[ nI ];
                 if( oUserOrGroup == null )
                 {
-                    return false;
+                    continue;
                 }
                 if( oUserOrGroup.UserType == SDK.TPCMUserType.pcmuserEveryone )
                 {

@@ -92,10 +92,13 @@ namespace MeltaTra.Client
     public WSFile File(string strPath)
     {
       WSFolder oHomeFolder = Folder(strPath);
+      if (oHomeFolder == null)
+        return null;
 		  SDK.TWSFileInfo tFileInfo = new SDK.TWSFileInfo();
 		  SDK.TPCMReturnCode tRet;
 
 		  tRet = SDK.PCM_GetWSFolderFile(oHomeFolder.m_tFolderInfo.ptHandle, strPath, ref tFileInfo);
+		  oHomeFolder.Dispose();
 		  Repository.Connection.HandleExceptions();
 
 		  if (tRet == SDK.TPCMReturnCode.pcmSuccess)

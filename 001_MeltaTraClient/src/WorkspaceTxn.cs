@@ -162,6 +162,7 @@ namespace MeltaTra.Client
 			public void Commit()
 			{
 					SDK.PCM_CommitWSTransaction(Handle);
+					m_oWorkspace.Repository.Connection.HandleExceptions();
 			}
 
 			#region Class propertes
