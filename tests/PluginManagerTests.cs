@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.RegularExpressions;
 using System.Threading;
 using MeltaTra.Client;
@@ -87,6 +89,13 @@ repos|1|Main|255
             WriteConfig(strFolder, 3, "<EnableLog>true</EnableLog>");
             WriteConfig(strFolder, 4, "<Enabled>maybe</Enabled><EnableLog>true</EnableLog>");
             WriteConfig(strFolder, 5, "<Enabled>true</Enabled><EnableLog>true</EnableLog>");
+            // A plug-in file whose type needs an assembly that is not there is skipped.
+            PersistedAssemblyBuilder oMissing = new PersistedAssemblyBuilder(new AssemblyName("Missing"), typeof(object).Assembly);
+            TypeBuilder oBase = oMissing.DefineDynamicModule("Missing").DefineType("Base", TypeAttributes.Public);
+            oBase.CreateType();
+            PersistedAssemblyBuilder oBroken = new PersistedAssemblyBuilder(new AssemblyName("pluginBroken"), typeof(object).Assembly);
+            oBroken.DefineDynamicModule("pluginBroken").DefineType("Broken", TypeAttributes.Public, oBase).CreateType();
+            oBroken.Save(Path.Combine(strFolder, "pluginBroken.dll"));
 
             Assert.True(new PluginManager().Init(strFolder));
             try
@@ -122,6 +131,8 @@ repos|1|Main|255
 
                 Request(mapIds[1], SDK.TPCMPluginRequest.pluginRequestStart);
                 WaitFor(mapIds[1], SDK.TPCMPluginStatus.pluginStatusRunning);
+                // A config file caught half-written leaves the instance running and answering.
+                WriteConfig(strFolder, 1, "<Enabled>true");
             }
             finally
             {
@@ -151,6 +162,7 @@ repos|1|Main|255
             Assert.Contains("WARNING: OnStart failed for plugin SamplePlugin", strLog);
             Assert.Contains("The 'Enabled' element is not set in the config file '" + Path.Combine(strFolder, "pluginSample_3.xml"), strLog);
             Assert.Contains("'Enabled' should be 'true' or 'false' in '" + Path.Combine(strFolder, "pluginSample_4.xml"), strLog);
+            Assert.Contains(Path.Combine(strFolder, "pluginBroken.dll"), strLog);
         }
     }
 }

@@ -223,7 +223,14 @@ namespace MeltaTra.Server
             List<Type> types = new List<Type>();            
             foreach (Assembly assembly in s_listAssemblies)
             {
-            	types.AddRange(assembly.GetTypes());
+            	try
+            	{
+            		types.AddRange(assembly.GetTypes());
+            	}
+            	catch (ReflectionTypeLoadException e)
+            	{
+            		ServerPlugin.LogWarning(string.Format("Exception when loading types from assembly {0} : {1}", assembly.Location, e.Message));
+            	}
             }
             
             List<Type> list = types.FindAll(
@@ -302,9 +309,19 @@ namespace MeltaTra.Server
                         // arrives.
                         if (oCurrentWrite.CompareTo(oLastWriteTime) > 0)
                         {
-                            // Re-read the configuration file
-                            oDoc = XDocument.Load(tConfig.strConfigPath);
+                            // Re-read the configuration file. One that cannot be read, as while it
+                            // is being written, is logged and the instance keeps its configuration
+                            // until the next write.
                             oLastWriteTime = oCurrentWrite;
+                            try
+                            {
+                                oDoc = XDocument.Load(tConfig.strConfigPath);
+                            }
+                            catch (Exception e)
+                            {
+                                ServerPlugin.LogWarning(string.Format("Exception when reading config {0} for plugin {1}: {2}", tConfig.strConfigPath, tConfig.oType.Name, e.Message));
+                                continue;
+                            }
                             ReadConfig(oDoc, ref tConfig);
                             if (bRunning)
                             {
@@ -436,6 +453,12 @@ namespace MeltaTra.Server
                        	}
                        	#endregion
                     }
+                }
+                // The instance ends here, so its trace file is closed.
+                IDisposable oDisposable = tConfig.oPlugin as IDisposable;
+                if (oDisposable != null)
+                {
+                    oDisposable.Dispose();
                 }
                 // Also reached when AddPlugin did not return pcmSuccess; nPlugin is then still 0.
                 ServerPlugin.SetPluginStatus(nPlugin, TPCMPluginStatus.pluginStatusHalted);
