@@ -197,8 +197,11 @@ issue|1|43|BUG-7|1|99|10|2=Lost
             Assert.Equal(3, oBugs.Count);
             Assert.Equal("TSK-1", Assert.Single(Refs(oMain.IssuesByView(32))));
             Assert.Equal(3, oMain.Issues.ByView("Bugs").Count);
-            Assert.Empty(oMain.Issues.ByView("No such view"));
-            Assert.Equal(0, oMain.Issues.ByView("No such view").Count);
+            Issues oNone = oMain.Issues.ByView("No such view");
+            Assert.Empty(oNone);
+            Assert.Equal(0, oNone.Count);
+            Assert.Null(oNone["BUG-1"]);
+            Assert.Null(oNone[40u]);
         }
 
         [Fact]

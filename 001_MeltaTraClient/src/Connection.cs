@@ -267,6 +267,7 @@ namespace MeltaTra.Client
                 {
                     return;
                 }
+                m_arrRepositories.Clear();
                 SDK.TRepository t = new SDK.TRepository();
                 IntPtr nPos = IntPtr.Zero;
                 SDK.TPCMReturnCode nRet = SDK.PCM_GetFirstRepos(Handle, ref nPos, ref t);

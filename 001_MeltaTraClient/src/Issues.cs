@@ -137,6 +137,8 @@ namespace MeltaTra.Client
 		/// <returns>An Issue on success, or null if this call was unsuccessful.</returns>
 		public Issue ById(uint nIssueId)
 		{
+			if (m_oRepository == null)
+				return null;
 			// Every SDK call in this class locks the repository's connection, the same object that
 			// IssueEnum and Issue lock.
 			lock (m_oRepository.Connection)
@@ -161,6 +163,8 @@ namespace MeltaTra.Client
 		/// <returns>An Issue on success, or null if this call was unsuccessful.</returns>
 		public Issue ByRef(string strIssueRef)
 		{
+			if (m_oRepository == null)
+				return null;
 			lock (m_oRepository.Connection)
 			{
 				SDK.TIssue tIssue = new SDK.TIssue();

@@ -362,6 +362,7 @@ namespace MeltaTra.Client
                 {
                     return;
                 }
+                m_arrStreams.Clear();
                 SDK.TStream t = new SDK.TStream();
                 SDK.TPCMReturnCode ret;
                 IntPtr tHandle = System.IntPtr.Zero;
@@ -391,6 +392,7 @@ namespace MeltaTra.Client
                 {
                     return;
                 }
+                m_arrWorkspaces.Clear();
                 SDK.TWorkspace t = new SDK.TWorkspace();
                 SDK.TPCMReturnCode ret;
                 uint nIter = 0;			
