@@ -345,6 +345,15 @@ template <class T> T* as(void* p)
 {
     return isLive(p) ? dynamic_cast<T*>(static_cast<Handle*>(p)) : nullptr;
 }
+// Deletes a handle of type T, or fails with strError when the handle is not one.
+template <class T> TPCMReturnCode release(void* h, const char* strError)
+{
+    T* p = as<T>(h);
+    if (p == nullptr)
+        return fail(strError);
+    delete p;
+    return pcmSuccess;
+}
 // The connection behind a handle if it is connected; otherwise records the error and gives null.
 Conn* needConn(void* hConnection);
 // The repository with this id, on a connected connection; otherwise records the error and gives null.

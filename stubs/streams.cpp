@@ -138,10 +138,7 @@ template <class T> static void* copy(void* hQuery)
 
 template <class T> static void destroy(void* hQuery)
 {
-    Query<T>* pQuery = as<Query<T>>(hQuery);
-    if (pQuery == nullptr)
-        fail("Invalid query handle");
-    delete pQuery;
+    release<Query<T>>(hQuery, "Invalid query handle");
 }
 
 // ---- Streams ----

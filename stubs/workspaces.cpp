@@ -412,16 +412,6 @@ EXPORT TPCMReturnCode PCM_GetWSFolder(void* hWorkspace, const char* pszPath, int
     return pcmSuccess;
 }
 
-// Deletes a handle of type T, or fails with strError when the handle is not one.
-template <class T> static TPCMReturnCode release(void* h, const char* strError)
-{
-    T* p = as<T>(h);
-    if (p == nullptr)
-        return fail(strError);
-    delete p;
-    return pcmSuccess;
-}
-
 EXPORT TPCMReturnCode PCM_ReleaseWSFolder(void* hFolder)
 {
     API_LOCK;
