@@ -9,7 +9,7 @@ namespace MeltaTra.Client
         private Repository m_oRepos;
 
         protected internal ProjectFolders(Repository oRepos)
-            : base(oRepos, 33728u, 0)
+            : base(oRepos, 33728u, SDK.StreamDataRecurseNone)
         {
             m_oRepos = oRepos;
         }
@@ -21,7 +21,7 @@ namespace MeltaTra.Client
         }
 
         protected internal ProjectFolders(ProjectFolder oFolder)
-            : base(oFolder, 33728u, 0)
+            : base(oFolder, 33728u, SDK.StreamDataRecurseNone)
         {
             m_oRepos = oFolder.GetRepository;
         }

@@ -11,7 +11,7 @@ namespace MeltaTra.Client
         }
 
         protected internal Projects(ProjectFolder oFolder)
-            : base(oFolder, 992u, 0)
+            : base(oFolder, 992u, SDK.StreamDataRecurseNone)
         {
         }
     }

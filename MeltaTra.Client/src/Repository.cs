@@ -94,9 +94,9 @@ namespace MeltaTra.Client
             uint nFilterMask = 9153;
             if (bIncludeGroups)
             {
-                nFilterMask |= 16384;
+                nFilterMask |= (uint)SDK.TStreamDataGetOption.pcmStreamGetOwnerMyGroup;
             }
-            return new ProjectItems(this, nFilterMask, 33782);
+            return new ProjectItems(this, nFilterMask, SDK.StreamDataRecurse);
         }
 
         /// <summary>Look up a project item by its ID.</summary>
@@ -237,12 +237,12 @@ namespace MeltaTra.Client
         public Projects Projects { 
             // Filter 992 with recursion 0 gives only top-level projects; ProjectsRecursive uses
             // the same filter with recursion 33782.
-            get { return new Projects(this, 992, 0); }
+            get { return new Projects(this, 992, SDK.StreamDataRecurseNone); }
         }
 
         /// <summary>Collection of projects and their children.</summary>
         public Projects ProjectsRecursive { 
-            get { return new Projects(this, 992, 33782); }
+            get { return new Projects(this, 992, SDK.StreamDataRecurse); }
         }
 
         /// <summary>Collection of project folders.</summary>

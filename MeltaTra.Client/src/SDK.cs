@@ -147,7 +147,7 @@ namespace MeltaTra.Client
         /// PCM_CreateChildStreamTypesHandle. The TStreamDataGetOption values are int, so they need
         /// a cast when passed there.
         /// </summary>
-        public const uint StreamDataRecurseNone = 0;
+        public const uint StreamDataRecurseNone = (uint)TStreamDataGetOption.pcmRecurseNone;
         public const uint StreamDataRecurse = (uint)TStreamDataGetOption.pcmRecurseActive;
 
         public enum TStreamDataType : int

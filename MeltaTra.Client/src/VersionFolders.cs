@@ -10,7 +10,7 @@ namespace MeltaTra.Client
 	public class VersionFolders : MeltaTra.Client.ProjectItems
 	{
 		// Constructor
-		protected internal VersionFolders(ProjectItem oProject) : base(oProject, 33728u, 0)
+		protected internal VersionFolders(ProjectItem oProject) : base(oProject, 33728u, SDK.StreamDataRecurseNone)
 		{
 		}
 		

@@ -11,7 +11,7 @@ namespace MeltaTra.Client
 	public class Versions : MeltaTra.Client.ProjectItems
 	{
 		#region Constructors
-		protected internal Versions(MeltaTra.Client.ProjectItem oItem) : base(oItem, 976u, 0)
+		protected internal Versions(MeltaTra.Client.ProjectItem oItem) : base(oItem, 976u, SDK.StreamDataRecurseNone)
 		{
 		}
 

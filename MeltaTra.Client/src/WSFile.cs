@@ -53,7 +53,7 @@ namespace MeltaTra.Client
 
 		public bool IsCheckedOut
 		{
-			get { return ((m_tFileInfo.nStatus & 1u) != 0); }
+			get { return ((m_tFileInfo.nStatus & (uint)SDK.TPCMFileStates.pcmFileCheckedOut) != 0); }
 		}
 
 		public uint StatusFlags
