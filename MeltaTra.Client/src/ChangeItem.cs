@@ -121,8 +121,7 @@ namespace MeltaTra.Client
 				StreamFile oFile = Changeset.Stream.FileByPath(m_tItem.strPath);
 				if (oFile != null)
 				{
-					StreamFileRev oRev = oFile.Revisions.ByRevision(m_tItem.nServerBaseRevision);
-					return oRev;
+					return oFile.Revisions.ByRevision(m_tItem.nServerBaseRevision);
 				}
 
 				return null;
@@ -142,8 +141,7 @@ namespace MeltaTra.Client
 				StreamFile oFile = Changeset.Stream.FileByPath(m_tItem.strPath);
 				if (oFile != null)
 				{
-					StreamFileRev oRev = oFile.Revisions.ByRevision(m_tItem.nServerNewRevision);
-					return oRev;
+					return oFile.Revisions.ByRevision(m_tItem.nServerNewRevision);
 				}
 
 				return null;

@@ -21,8 +21,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				Repository oRepos = Connection.Repositories[RepositoryName];
-				return oRepos;
+				return Connection.Repositories[RepositoryName];
 			}
 		}
 
@@ -35,8 +34,7 @@ namespace MeltaTra.Client
         Repository oRepos = Repository;
 				if (oRepos != null)
 				{
-					Stream oStream = oRepos.Streams[StreamName];
-					return oStream;
+					return oRepos.Streams[StreamName];
 				}
 				return null;
 			}

@@ -69,8 +69,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				IssueFields oFields = new IssueFields(m_oRepository.Connection, m_nTypeId);
-				return oFields;
+				return new IssueFields(m_oRepository.Connection, m_nTypeId);
 			}
 		}
 
@@ -156,8 +155,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				UserOrGroup oUserGroup = new UserOrGroup(m_nUserId, m_oRepository.Connection);
-				return oUserGroup;
+				return new UserOrGroup(m_nUserId, m_oRepository.Connection);
 			}
 		}
 
@@ -452,8 +450,7 @@ namespace MeltaTra.Client
 				Stream oStream = m_oRepository.Streams.ById(tChangeset.nStreamId);
 				if (oStream != null)
 				{
-					SubmittedChangeset oSubmittedChangeset = new SubmittedChangeset(tChangeset, oStream);
-					return oSubmittedChangeset;
+					return new SubmittedChangeset(tChangeset, oStream);
 				}
 			}
 			return null;

@@ -23,8 +23,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				Repository oRepos = Connection.Repositories[RepositoryName];
-				return oRepos;
+				return Connection.Repositories[RepositoryName];
 			}
 		}
 
@@ -35,9 +34,7 @@ namespace MeltaTra.Client
 			{
 				// Needs the repository to be found. A null Repository throws
 				// NullReferenceException here.
-				Issue oIssue = Repository.Issues[IssueRef];
-
-				return oIssue;
+				return Repository.Issues[IssueRef];
 			}
 		}
 
@@ -48,9 +45,7 @@ namespace MeltaTra.Client
 			{
 				// Issue types come from the repository's connection, so this also needs the
 				// repository to be found.
-				IssueType oIssueType = Repository.Connection.IssueTypes.ByName(IssueTypeName);
-
-				return oIssueType;
+				return Repository.Connection.IssueTypes.ByName(IssueTypeName);
 			}
 		}
 
@@ -63,9 +58,7 @@ namespace MeltaTra.Client
 				// A missing issue type gives null without an action lookup.
 				if (oIssueType != null)
 				{
-					IssueAction oIssueAction = oIssueType.Actions.ByName(IssueActionName);
-
-					return oIssueAction;
+					return oIssueType.Actions.ByName(IssueActionName);
 				}
 
 				return null;
@@ -77,9 +70,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				UserOrGroup oUser = Connection.Users.ByName(UserName);
-
-				return oUser;
+				return Connection.Users.ByName(UserName);
 			}
 		}
 	}

@@ -216,8 +216,7 @@ namespace MeltaTra.Client
 				if (m_oIssue != null)
 				{
 					IssueValueEnum oEnum = new IssueValueEnum(m_oIssue);
-					IssueValue oValue = oEnum.GetById((UInt16)m_nId);
-					return oValue;
+					return oEnum.GetById((UInt16)m_nId);
 				}
 				return null;
 			}

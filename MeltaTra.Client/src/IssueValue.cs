@@ -88,8 +88,7 @@ namespace MeltaTra.Client
             // Create the value
             if (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                IssueValue oResult = new IssueValue(oIssueValue.nFieldValueId, oIssueValue.strFieldValue);
-                return oResult;
+                return new IssueValue(oIssueValue.nFieldValueId, oIssueValue.strFieldValue);
             }
             else
                 return null;
@@ -118,8 +117,7 @@ namespace MeltaTra.Client
             // Create the value
             if (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                IssueValue oResult = new IssueValue(oIssueValue.nFieldValueId, oIssueValue.strFieldValue);
-                return oResult;
+                return new IssueValue(oIssueValue.nFieldValueId, oIssueValue.strFieldValue);
             }
             else
                 return null;

@@ -813,8 +813,7 @@ namespace MeltaTra.Client
 
 			if (nRet == SDK.TPCMReturnCode.pcmSuccess) {
 
-				FileType oFileType = new FileType( tFileType.strType, tFileType.strDescription, tFileType.strFilters, tFileType.strFlags );
-				return oFileType;
+				return new FileType( tFileType.strType, tFileType.strDescription, tFileType.strFilters, tFileType.strFlags );
 			}
 			return null;
 		}
@@ -898,8 +897,7 @@ namespace MeltaTra.Client
 			m_oConnection.HandleExceptions ();
 
 			if (nRet == SDK.TPCMReturnCode.pcmSuccess) {
-				UserOrGroup oGroup = new UserOrGroup (tGroup.nId, tGroup.strName, tGroup.strDesc, tGroup.tUserType, m_oConnection);
-				return oGroup;
+				return new UserOrGroup (tGroup.nId, tGroup.strName, tGroup.strDesc, tGroup.tUserType, m_oConnection);
 			}
             return null;
     	}
@@ -1064,13 +1062,11 @@ namespace MeltaTra.Client
 			m_oConnection.HandleExceptions ();
 
 			if (nRet == SDK.TPCMReturnCode.pcmSuccess) {
-				IssueAction oIssueAction = new IssueAction (tIssueAction.nId, tIssueAction.nType, 
+				return new IssueAction (tIssueAction.nId, tIssueAction.nType, 
 					tIssueAction.strName, tIssueAction.strLabel, tIssueAction.nEndState,
 					tIssueAction.tEndUserType, tIssueAction.anValidEndUsers, tIssueAction.anValidOperators,
 					tIssueAction.anMandatoryFields, tIssueAction.anNotifiedUsers, tIssueAction.bNeedsDescription,
 					tIssueAction.bRejectChanges, tIssueAction.bRequiresChange, tIssueAction.bRequiresTime, m_oConnection);
-				
-				return oIssueAction;
 			}
 			return null;
 		}		

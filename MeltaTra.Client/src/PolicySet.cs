@@ -400,15 +400,11 @@ namespace MeltaTra.Client
             nRet = SDK.PCM_GetPolicySet(m_oConnection.Handle, ref oPolicySet, nID);
             m_oConnection.HandleExceptions();
 
-            PolicySet oResult;
             if (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                
-                oResult = new PolicySet(oPolicySet.nID, oPolicySet.nReposID, oPolicySet.nStreamID,
+                return new PolicySet(oPolicySet.nID, oPolicySet.nReposID, oPolicySet.nStreamID,
                     oPolicySet.nUserID, oPolicySet.strPath, oPolicySet.strName,
                     oPolicySet.strDescription, m_oConnection);
-                return oResult;
-
             }
             return null;
         }

@@ -296,10 +296,10 @@ namespace MeltaTra.Client
         }
 
         /// <summary>Sets the pluginID for a given type/MeltaTra ID</summary>
-        public void SetMeltaTraPluginID(uint tType, uint nPureCMID, uint nPluginID)
+        public void SetMeltaTraPluginID(uint nType, uint nPureCMID, uint nPluginID)
         {
             // Plug-in ID mapping is per repository and per type.
-            SDK.PCM_SetPluginIDForPureCMID(m_oConnection.Handle, m_nId, Convert.ToUInt32(tType), nPureCMID, nPluginID);       
+            SDK.PCM_SetPluginIDForPureCMID(m_oConnection.Handle, m_nId, nType, nPureCMID, nPluginID);       
             m_oConnection.HandleExceptions();
         }
 

@@ -25,8 +25,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				Repository oRepos = Connection.Repositories[RepositoryName];
-				return oRepos;
+				return Connection.Repositories[RepositoryName];
 			}
 		}
 
@@ -35,9 +34,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				UserOrGroup oUser = Connection.Users.ByName(UserName);
-
-				return oUser;
+				return Connection.Users.ByName(UserName);
 			}
 		}
 

@@ -24,8 +24,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				Repository oRepos = Connection.Repositories[RepositoryName];
-				return oRepos;
+				return Connection.Repositories[RepositoryName];
 			}
 		}
 
@@ -34,9 +33,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				UserOrGroup oUser = Connection.Users.ByName(UserName);
-
-				return oUser;
+				return Connection.Users.ByName(UserName);
 			}
 		}
 	}

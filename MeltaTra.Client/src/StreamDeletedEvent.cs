@@ -24,8 +24,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				Repository oRepos = Connection.Repositories[RepositoryName];
-				return oRepos;
+				return Connection.Repositories[RepositoryName];
 			}
 		}
 	}

@@ -23,9 +23,7 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				UserOrGroup oUser = Connection.Users.ByName(UserName);
-
-				return oUser;
+				return Connection.Users.ByName(UserName);
 			}
 		}
 	}

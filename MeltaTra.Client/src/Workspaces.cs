@@ -19,7 +19,7 @@ namespace MeltaTra.Client
 
     public IEnumerator GetEnumerator()
     {
-      return (IEnumerator) m_oRepos.WorkspaceArray.GetEnumerator();
+      return m_oRepos.WorkspaceArray.GetEnumerator();
     }
 
     public int Count
