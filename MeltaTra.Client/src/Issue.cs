@@ -331,9 +331,9 @@ namespace MeltaTra.Client
 			// The flag is set before the handle is requested, so the next AddIssueValueForUpdate
 			// reuses this handle instead of opening another.
 			m_bStartedUpdate = true;
-			IntPtr rv = SDK.PCM_StartIssueSave();
+			IntPtr tValuesHandle = SDK.PCM_StartIssueSave();
 			m_oRepository.Connection.HandleExceptions();
-			return rv;
+			return tValuesHandle;
 		}
 
 		private void DestroyIssueValueHandle()
@@ -355,7 +355,7 @@ namespace MeltaTra.Client
 				{
 					throw new ObjectDisposedException(ToString());
 				}
-				return m_oValuesForSave;
+				return m_tValuesForSave;
 			}
 			set
 			{
@@ -363,7 +363,7 @@ namespace MeltaTra.Client
 				{
 					throw new ObjectDisposedException(ToString());
 				}
-				m_oValuesForSave = value;
+				m_tValuesForSave = value;
 			}
 		}
 
@@ -475,7 +475,7 @@ namespace MeltaTra.Client
 		private uint m_nReviewChangeId;
 		private Repository m_oRepository;
 
-		private IntPtr m_oValuesForSave;
+		private IntPtr m_tValuesForSave;
 		private bool m_bStartedUpdate;
 
 		private bool m_bDisposed;

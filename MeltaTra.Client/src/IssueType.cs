@@ -43,18 +43,18 @@ namespace MeltaTra.Client
         /// </summary>
         public bool MoveNext()
         {
-            SDK.TIssueType oIssueType;
-            oIssueType = new SDK.TIssueType();
+            SDK.TIssueType tIssueType;
+            tIssueType = new SDK.TIssueType();
 
             SDK.TPCMReturnCode nRet;
 
             // HandleExceptions runs before the return code is checked, so server errors surface as
             // exceptions rather than as a false result.
             if (m_oCurrent == null)
-                nRet = SDK.PCM_GetFirstIssueType(m_oConnection.Handle, ref m_nPos, ref oIssueType);
+                nRet = SDK.PCM_GetFirstIssueType(m_oConnection.Handle, ref m_nPos, ref tIssueType);
             else
             {
-                nRet = SDK.PCM_GetNextIssueType(m_oConnection.Handle, ref m_nPos, ref oIssueType);
+                nRet = SDK.PCM_GetNextIssueType(m_oConnection.Handle, ref m_nPos, ref tIssueType);
             }
 
             // Check for any errors
@@ -64,9 +64,9 @@ namespace MeltaTra.Client
             // Create the next issue type
             if (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                m_oCurrent = new IssueType(oIssueType.nId, oIssueType.strName,
-                    oIssueType.strIssueRefFormat, oIssueType.nCreationAction,
-                    oIssueType.nDisplayField, oIssueType.nDefaultSubmissionAction, m_oConnection);
+                m_oCurrent = new IssueType(tIssueType.nId, tIssueType.strName,
+                    tIssueType.strIssueRefFormat, tIssueType.nCreationAction,
+                    tIssueType.nDisplayField, tIssueType.nDefaultSubmissionAction, m_oConnection);
                 return true;
             }
             else
@@ -79,10 +79,10 @@ namespace MeltaTra.Client
         /// </summary>
         public IssueType GetById(uint nIssueTypeId)
         {
-            SDK.TIssueType oIssueType;
-            oIssueType = new SDK.TIssueType();
+            SDK.TIssueType tIssueType;
+            tIssueType = new SDK.TIssueType();
 
-            SDK.TPCMReturnCode nRet = SDK.PCM_GetIssueTypeById(m_oConnection.Handle, ref oIssueType, nIssueTypeId);
+            SDK.TPCMReturnCode nRet = SDK.PCM_GetIssueTypeById(m_oConnection.Handle, ref tIssueType, nIssueTypeId);
 
             // Check for any errors
             m_oConnection.HandleExceptions();
@@ -92,9 +92,9 @@ namespace MeltaTra.Client
             // Create the issue type
             if (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                oResult = new IssueType(oIssueType.nId, oIssueType.strName,
-                    oIssueType.strIssueRefFormat, oIssueType.nCreationAction,
-                    oIssueType.nDisplayField, oIssueType.nDefaultSubmissionAction, m_oConnection);
+                oResult = new IssueType(tIssueType.nId, tIssueType.strName,
+                    tIssueType.strIssueRefFormat, tIssueType.nCreationAction,
+                    tIssueType.nDisplayField, tIssueType.nDefaultSubmissionAction, m_oConnection);
             }
             else
             {
@@ -204,17 +204,17 @@ namespace MeltaTra.Client
         {
             get
             {
-                SDK.TIssueXRC oXRC;
-                oXRC = new SDK.TIssueXRC();
+                SDK.TIssueXRC tXRC;
+                tXRC = new SDK.TIssueXRC();
 
-                SDK.TPCMReturnCode nRet = SDK.PCM_GetIssueTypeXRC(m_oConnection.Handle, ref oXRC, m_nId);
+                SDK.TPCMReturnCode nRet = SDK.PCM_GetIssueTypeXRC(m_oConnection.Handle, ref tXRC, m_nId);
 
                 // Check for any errors
                 m_oConnection.HandleExceptions();
 
                 // Check for a response
                 if (nRet == SDK.TPCMReturnCode.pcmSuccess)
-                    return oXRC.strXRC;
+                    return tXRC.strXRC;
                 return String.Empty;
             }
         }

@@ -37,20 +37,20 @@ namespace MeltaTra.Client
         /// </summary>
         public bool MoveNext()
         {
-            SDK.TIssueValue oIssueValue;
-            oIssueValue = new SDK.TIssueValue();
+            SDK.TIssueValue tIssueValue;
+            tIssueValue = new SDK.TIssueValue();
 
             SDK.TPCMReturnCode nRet;
 
             if (m_oCurrent == null)
                 nRet = SDK.PCM_GetFirstIssueValue(
                     m_oIssue.Connection.Handle, m_oIssue.Repository.Id, m_oIssue.Id, 
-                    ref m_nPos, ref oIssueValue);
+                    ref m_nPos, ref tIssueValue);
             else
             {
                 nRet = SDK.PCM_GetNextIssueValue(
                     m_oIssue.Connection.Handle, m_oIssue.Repository.Id, m_oIssue.Id, 
-                    ref m_nPos, ref oIssueValue);
+                    ref m_nPos, ref tIssueValue);
             }
 
 
@@ -61,7 +61,7 @@ namespace MeltaTra.Client
             // Get the next issue value
             if (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                m_oCurrent = new IssueValue(oIssueValue.nFieldValueId, oIssueValue.strFieldValue);
+                m_oCurrent = new IssueValue(tIssueValue.nFieldValueId, tIssueValue.strFieldValue);
                 return true;
             }
             else
@@ -74,12 +74,12 @@ namespace MeltaTra.Client
         /// </summary>
         public IssueValue GetById(ushort nIssueValueId)
         {
-            SDK.TIssueValue oIssueValue;
-            oIssueValue = new SDK.TIssueValue();
+            SDK.TIssueValue tIssueValue;
+            tIssueValue = new SDK.TIssueValue();
 
             SDK.TPCMReturnCode nRet = SDK.PCM_GetIssueValueById(
                 m_oIssue.Connection.Handle, m_oIssue.Repository.Id, m_oIssue.Id, 
-                ref oIssueValue, nIssueValueId);
+                ref tIssueValue, nIssueValueId);
 
             // Check for any errors
             m_oIssue.Connection.HandleExceptions();
@@ -88,7 +88,7 @@ namespace MeltaTra.Client
             // Create the value
             if (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                return new IssueValue(oIssueValue.nFieldValueId, oIssueValue.strFieldValue);
+                return new IssueValue(tIssueValue.nFieldValueId, tIssueValue.strFieldValue);
             }
             else
                 return null;
@@ -100,15 +100,15 @@ namespace MeltaTra.Client
         /// </summary>
         public IssueValue GetByName(string strValueName)
         {
-            SDK.TIssueValue oIssueValue;
-            oIssueValue = new SDK.TIssueValue();
+            SDK.TIssueValue tIssueValue;
+            tIssueValue = new SDK.TIssueValue();
 
             // get the field id from the name
             ushort nIssueValueId = (ushort)m_oIssue.FieldByName(strValueName, false).Id;
 
             SDK.TPCMReturnCode nRet = SDK.PCM_GetIssueValueById(
                 m_oIssue.Connection.Handle, m_oIssue.Repository.Id, m_oIssue.Id, 
-                ref oIssueValue, nIssueValueId);
+                ref tIssueValue, nIssueValueId);
 
             // Check for any errors
             m_oIssue.Connection.HandleExceptions();
@@ -117,7 +117,7 @@ namespace MeltaTra.Client
             // Create the value
             if (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                return new IssueValue(oIssueValue.nFieldValueId, oIssueValue.strFieldValue);
+                return new IssueValue(tIssueValue.nFieldValueId, tIssueValue.strFieldValue);
             }
             else
                 return null;

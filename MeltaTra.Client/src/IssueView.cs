@@ -40,18 +40,18 @@ namespace MeltaTra.Client
         /// </summary>
         public bool MoveNext()
         {
-            SDK.TIssueView oIssueViewtype;
-            oIssueViewtype = new SDK.TIssueView();
+            SDK.TIssueView tIssueView;
+            tIssueView = new SDK.TIssueView();
 
             SDK.TPCMReturnCode nRet;
 
             if (m_oCurrent == null)
                 nRet = SDK.PCM_GetFirstIssueView(m_oRepository.Connection.Handle,
-                    m_oRepository.Id, m_nParentId, ref m_nPos, ref oIssueViewtype);
+                    m_oRepository.Id, m_nParentId, ref m_nPos, ref tIssueView);
             else
             {
                 nRet = SDK.PCM_GetNextIssueView(m_oRepository.Connection.Handle,
-                    m_oRepository.Id, m_nParentId, ref m_nPos, ref oIssueViewtype);
+                    m_oRepository.Id, m_nParentId, ref m_nPos, ref tIssueView);
             }
 
 
@@ -63,8 +63,8 @@ namespace MeltaTra.Client
             if (nRet == SDK.TPCMReturnCode.pcmSuccess ||
                 nRet == SDK.TPCMReturnCode.pcmSuccessButArrayTooSmall)
             {
-                m_oCurrent = new IssueView(oIssueViewtype.nId, oIssueViewtype.nParentId, oIssueViewtype.strName, 
-                    oIssueViewtype.tViewType, oIssueViewtype.anFilterTypes, oIssueViewtype.nUserAccess, 
+                m_oCurrent = new IssueView(tIssueView.nId, tIssueView.nParentId, tIssueView.strName, 
+                    tIssueView.tViewType, tIssueView.anFilterTypes, tIssueView.nUserAccess, 
                     m_oRepository);
                 return true;
             }
@@ -78,11 +78,11 @@ namespace MeltaTra.Client
         /// </summary>
         public IssueView GetById(uint nIssueViewId)
         {
-            SDK.TIssueView oIssueViewtype;
-            oIssueViewtype = new SDK.TIssueView();
+            SDK.TIssueView tIssueView;
+            tIssueView = new SDK.TIssueView();
 
             SDK.TPCMReturnCode nRet = SDK.PCM_GetIssueViewById(m_oRepository.Connection.Handle, 
-                m_oRepository.Id, ref oIssueViewtype, nIssueViewId);
+                m_oRepository.Id, ref tIssueView, nIssueViewId);
 
             // Check for any errors
             m_oRepository.Connection.HandleExceptions();
@@ -93,8 +93,8 @@ namespace MeltaTra.Client
             if (nRet == SDK.TPCMReturnCode.pcmSuccess ||
                 nRet == SDK.TPCMReturnCode.pcmSuccessButArrayTooSmall)
             {
-                 oResult = new IssueView(oIssueViewtype.nId, oIssueViewtype.nParentId, oIssueViewtype.strName, 
-                    oIssueViewtype.tViewType, oIssueViewtype.anFilterTypes, oIssueViewtype.nUserAccess, 
+                 oResult = new IssueView(tIssueView.nId, tIssueView.nParentId, tIssueView.strName, 
+                    tIssueView.tViewType, tIssueView.anFilterTypes, tIssueView.nUserAccess, 
                     m_oRepository);
             }
 
@@ -103,11 +103,11 @@ namespace MeltaTra.Client
 
         public IssueView GetByName(string strName)
         {
-            SDK.TIssueView oIssueViewtype;
-            oIssueViewtype = new SDK.TIssueView();
+            SDK.TIssueView tIssueView;
+            tIssueView = new SDK.TIssueView();
 
             SDK.TPCMReturnCode nRet = SDK.PCM_GetIssueViewByName(m_oRepository.Connection.Handle, 
-                m_oRepository.Id, ref oIssueViewtype, strName);
+                m_oRepository.Id, ref tIssueView, strName);
 
             // Check for any errors
             m_oRepository.Connection.HandleExceptions();
@@ -118,8 +118,8 @@ namespace MeltaTra.Client
             if (nRet == SDK.TPCMReturnCode.pcmSuccess ||
                 nRet == SDK.TPCMReturnCode.pcmSuccessButArrayTooSmall)
             {
-                 oResult = new IssueView(oIssueViewtype.nId, oIssueViewtype.nParentId, oIssueViewtype.strName, 
-                    oIssueViewtype.tViewType, oIssueViewtype.anFilterTypes, oIssueViewtype.nUserAccess, 
+                 oResult = new IssueView(tIssueView.nId, tIssueView.nParentId, tIssueView.strName, 
+                    tIssueView.tViewType, tIssueView.anFilterTypes, tIssueView.nUserAccess, 
                     m_oRepository);
             }
 

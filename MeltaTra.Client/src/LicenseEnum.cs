@@ -33,16 +33,16 @@ namespace MeltaTra.Client
 
         public bool MoveNext()
         {
-            SDK.TLicense oLicense;
-            oLicense = new SDK.TLicense();
+            SDK.TLicense tLicense;
+            tLicense = new SDK.TLicense();
 
             SDK.TPCMReturnCode nRet;
 
             if (m_oCurrent == null)
-                nRet = SDK.PCM_GetFirstLicense(m_oConnection.Handle, ref m_nPos, ref oLicense);
+                nRet = SDK.PCM_GetFirstLicense(m_oConnection.Handle, ref m_nPos, ref tLicense);
             else
             {
-                nRet = SDK.PCM_GetNextLicense(m_oConnection.Handle, ref m_nPos, ref oLicense);
+                nRet = SDK.PCM_GetNextLicense(m_oConnection.Handle, ref m_nPos, ref tLicense);
             }
 
             // Check for any errors
@@ -54,8 +54,8 @@ namespace MeltaTra.Client
             {
                 // Each text field goes through ToString, so none of them may be null or this
                 // throws.
-                m_oCurrent = new License(oLicense.strName.ToString(), oLicense.strKey.ToString(), oLicense.strUsers.ToString(),
-                    oLicense.nExpires, oLicense.strExpiryVer.ToString(), oLicense.strState.ToString());
+                m_oCurrent = new License(tLicense.strName.ToString(), tLicense.strKey.ToString(), tLicense.strUsers.ToString(),
+                    tLicense.nExpires, tLicense.strExpiryVer.ToString(), tLicense.strState.ToString());
 
                 return true;
             }

@@ -592,10 +592,10 @@ namespace MeltaTra.Client
 				return SDK.TPCMReturnCode.pcmFailure;
 			// Complete and merge feature, using the parent's stream for clobber
 			// Clobber with no comment.
-			SDK.TPCMReturnCode comp = SDK.PCM_StreamClobber(Repository.Connection.Handle, Repository.Id, Name, StreamId, String.Empty, String.Empty, Parent.StreamId, "", false, this.Id);
+			SDK.TPCMReturnCode nRet = SDK.PCM_StreamClobber(Repository.Connection.Handle, Repository.Id, Name, StreamId, String.Empty, String.Empty, Parent.StreamId, "", false, this.Id);
 			Repository.Connection.HandleExceptions();
 
-			return comp;
+			return nRet;
 		}
 	}
 	public class Features : ProjectItems
@@ -1195,16 +1195,16 @@ namespace MeltaTra.Client
 		/// </summary>
 		public List<IssueField> MandatoryFields {
 			get {
-				List<IssueField> oManIssueFields = new List<IssueField> ();
+				List<IssueField> arrMandatoryFields = new List<IssueField> ();
 				IssueFieldEnum oFieldEnum = new IssueFieldEnum(m_oConnection, m_nType);
 				
 				for (int i = 0; i < m_anMandatoryFields.Length; i++) {
 					if (m_anMandatoryFields[i] == 0)
 						break;
 					
-					oManIssueFields.Add (oFieldEnum.GetById(m_anMandatoryFields[i]));
+					arrMandatoryFields.Add (oFieldEnum.GetById(m_anMandatoryFields[i]));
 				}				
-				return oManIssueFields;
+				return arrMandatoryFields;
 			}
 		}
 		public List<UserOrGroup> NotifiedUsers {

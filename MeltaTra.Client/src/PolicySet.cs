@@ -316,11 +316,11 @@ namespace MeltaTra.Client
         {
             m_arrPolicies.Clear();
             SDK.TPCMReturnCode nRet;
-            SDK.TPolicy oPolicy;
-            oPolicy = new SDK.TPolicy();
+            SDK.TPolicy tPolicy;
+            tPolicy = new SDK.TPolicy();
             uint nPos = 0;
 
-            nRet = SDK.PCM_GetFirstPolicy(m_oConnection.Handle, ID, ref oPolicy, ref nPos);
+            nRet = SDK.PCM_GetFirstPolicy(m_oConnection.Handle, ID, ref tPolicy, ref nPos);
             // Check for any errors
             m_oConnection.HandleExceptions();
 
@@ -328,8 +328,8 @@ namespace MeltaTra.Client
             // server error from the last GetNext.
             while (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                m_arrPolicies.Add(new Policy(oPolicy.strName, oPolicy.strDescription, oPolicy.strDefault, oPolicy.bDefault));
-                nRet = SDK.PCM_GetNextPolicy(m_oConnection.Handle, ID, ref oPolicy, ref nPos);
+                m_arrPolicies.Add(new Policy(tPolicy.strName, tPolicy.strDescription, tPolicy.strDefault, tPolicy.bDefault));
+                nRet = SDK.PCM_GetNextPolicy(m_oConnection.Handle, ID, ref tPolicy, ref nPos);
             }
 
             // Check for any errors
@@ -392,19 +392,19 @@ namespace MeltaTra.Client
         /// </summary>
         public PolicySet GetPolicySet(uint nID)
         {
-            SDK.TPolicySet oPolicySet;
+            SDK.TPolicySet tPolicySet;
             SDK.TPCMReturnCode nRet;
 
-            oPolicySet = new SDK.TPolicySet();
+            tPolicySet = new SDK.TPolicySet();
 
-            nRet = SDK.PCM_GetPolicySet(m_oConnection.Handle, ref oPolicySet, nID);
+            nRet = SDK.PCM_GetPolicySet(m_oConnection.Handle, ref tPolicySet, nID);
             m_oConnection.HandleExceptions();
 
             if (nRet == SDK.TPCMReturnCode.pcmSuccess)
             {
-                return new PolicySet(oPolicySet.nID, oPolicySet.nReposID, oPolicySet.nStreamID,
-                    oPolicySet.nUserID, oPolicySet.strPath, oPolicySet.strName,
-                    oPolicySet.strDescription, m_oConnection);
+                return new PolicySet(tPolicySet.nID, tPolicySet.nReposID, tPolicySet.nStreamID,
+                    tPolicySet.nUserID, tPolicySet.strPath, tPolicySet.strName,
+                    tPolicySet.strDescription, m_oConnection);
             }
             return null;
         }

@@ -17,10 +17,10 @@ namespace MeltaTra.Client
         /// <summary>
         /// The parent must already know its repository, since it is read once here.
         /// </summary>
-        internal ProjectFolder(SDK.TStreamType tFolder, ProjectItem oFolder)
-            : base(tFolder, null, null, oFolder)
+        internal ProjectFolder(SDK.TStreamType tFolder, ProjectItem oParent)
+            : base(tFolder, null, null, oParent)
         {
-            m_oRepos = oFolder.GetRepository;
+            m_oRepos = oParent.GetRepository;
         }
 
         public Projects Projects

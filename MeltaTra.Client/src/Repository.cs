@@ -365,15 +365,15 @@ namespace MeltaTra.Client
                 m_arrStreams.Clear();
                 SDK.TStream t = new SDK.TStream();
                 SDK.TPCMReturnCode ret;
-                IntPtr tHandle = System.IntPtr.Zero;
-                ret = SDK.PCM_GetFirstStream(m_oConnection.Handle, Id, ref tHandle, ref t);
+                IntPtr nPos = System.IntPtr.Zero;
+                ret = SDK.PCM_GetFirstStream(m_oConnection.Handle, Id, ref nPos, ref t);
                 m_oConnection.HandleExceptions();
                 // Iteration ends on the first non-OK code, which also covers a repository with no
                 // streams.
                 while(ret == SDK.TPCMReturnCode.pcmSuccess)
                 {
                     m_arrStreams.Add(new Stream(t.nId, t.nParentId, t.strName, t.strDescription, t.nRootFolderId, t.bIsFolder, t.nLastParentRefNo, t.nLockUserId, t.strStreamPath, this));
-                    ret = SDK.PCM_GetNextStream(m_oConnection.Handle, Id, ref tHandle, ref t);
+                    ret = SDK.PCM_GetNextStream(m_oConnection.Handle, Id, ref nPos, ref t);
                 }
                 // Errors from GetNextStream are only surfaced here, after the loop, unlike the
                 // workspace loop which checks on each step.

@@ -211,33 +211,33 @@ namespace MeltaTra.Client
             {
                 // Try Users
                 UserEnum oUsers = new UserEnum( m_oConnection );
-                UserOrGroup _uog = oUsers.GetById( m_nId );
-                if( _uog != null )
+                UserOrGroup oUserOrGroup = oUsers.GetById( m_nId );
+                if( oUserOrGroup != null )
                 {
-                    m_nId = _uog.m_nId;
-                    m_strName = _uog.m_strName;
-                    m_strDesc = _uog.m_strDesc;
-                    m_strEmail = _uog.m_strEmail;
-                    m_strAuth = _uog.m_strAuth;
-                    m_bPasswordAuth = _uog.m_bPasswordAuth;
-                    m_strCertCommonName = _uog.m_strCertCommonName;
-                    m_strNTCredentials = _uog.m_strNTCredentials;
-                    m_bLocked = _uog.m_bLocked;
-                    m_anGroupId = _uog.m_anGroupId;
-                    m_bGroup = _uog.m_bGroup;
-                    m_tUserType = _uog.m_tUserType;
+                    m_nId = oUserOrGroup.m_nId;
+                    m_strName = oUserOrGroup.m_strName;
+                    m_strDesc = oUserOrGroup.m_strDesc;
+                    m_strEmail = oUserOrGroup.m_strEmail;
+                    m_strAuth = oUserOrGroup.m_strAuth;
+                    m_bPasswordAuth = oUserOrGroup.m_bPasswordAuth;
+                    m_strCertCommonName = oUserOrGroup.m_strCertCommonName;
+                    m_strNTCredentials = oUserOrGroup.m_strNTCredentials;
+                    m_bLocked = oUserOrGroup.m_bLocked;
+                    m_anGroupId = oUserOrGroup.m_anGroupId;
+                    m_bGroup = oUserOrGroup.m_bGroup;
+                    m_tUserType = oUserOrGroup.m_tUserType;
                     return true;
                 }
                 // try groups
                 GroupEnum oGroups = new GroupEnum( m_oConnection );
-                _uog = oGroups.GetById( m_nId );
-                if( _uog != null )
+                oUserOrGroup = oGroups.GetById( m_nId );
+                if( oUserOrGroup != null )
                 {
-                    m_nId = _uog.m_nId;
-                    m_strName = _uog.m_strName;
-                    m_strDesc = _uog.m_strDesc;
-                    m_bGroup = _uog.m_bGroup;
-                    m_tUserType = _uog.m_tUserType;
+                    m_nId = oUserOrGroup.m_nId;
+                    m_strName = oUserOrGroup.m_strName;
+                    m_strDesc = oUserOrGroup.m_strDesc;
+                    m_bGroup = oUserOrGroup.m_bGroup;
+                    m_tUserType = oUserOrGroup.m_tUserType;
                     return true;
                 }
                 return false; // Couldn't find it

@@ -76,11 +76,11 @@ namespace MeltaTra.Client
 		public UserOrGroup ById(uint nId)
 		{
 			// Rely on this to be enumerating everyone and groups
-			foreach (UserOrGroup _uog in this)
+			foreach (UserOrGroup oUserOrGroup in this)
 			{
-				if (_uog.Id == nId)
+				if (oUserOrGroup.Id == nId)
 				{
-					return _uog;
+					return oUserOrGroup;
 				}
 			}
 			return null;
@@ -89,11 +89,11 @@ namespace MeltaTra.Client
 		public UserOrGroup ByName(string strName)
 		{
 			// Rely on this to be enumerating everyone and groups
-			foreach (UserOrGroup _uog in this)
+			foreach (UserOrGroup oUserOrGroup in this)
 			{
-				if (_uog.Name == strName)
+				if (oUserOrGroup.Name == strName)
 				{
-					return _uog;
+					return oUserOrGroup;
 				}
 			}
 			return null;

@@ -10,11 +10,11 @@ namespace MeltaTra.Client
 	public class VersionFolders : MeltaTra.Client.ProjectItems
 	{
 		// Constructor
-		protected internal VersionFolders(ProjectItem oProject) : base(oProject, 33728u, SDK.StreamDataRecurseNone)
+		protected internal VersionFolders(ProjectItem oParent) : base(oParent, 33728u, SDK.StreamDataRecurseNone)
 		{
 		}
 		
-		protected internal VersionFolders(ProjectItem oProject, uint nFlags, uint nRecurseFlags) : base(oProject, nFlags, nRecurseFlags)
+		protected internal VersionFolders(ProjectItem oParent, uint nFlags, uint nRecurseFlags) : base(oParent, nFlags, nRecurseFlags)
 		{
 		}
 

@@ -46,15 +46,15 @@ namespace MeltaTra.Server
     [AttributeUsage(AttributeTargets.Class)]
     public class EventHandlerDescription : System.Attribute
     {        
-        string m_description;
+        string m_strDescription;
         public EventHandlerDescription(string description)
         {
-            m_description = description;
+            m_strDescription = description;
         }
         public string Description
         {
-            get { return m_description; }
-            set { m_description = value; }
+            get { return m_strDescription; }
+            set { m_strDescription = value; }
         }
     }
     
@@ -74,7 +74,7 @@ namespace MeltaTra.Server
 		private bool m_bDisposed;
 		
 		// Used to trace to locate file
-        StreamWriter oTraceFile;
+        StreamWriter m_oTraceFile;
         
     	#region Constructors
     	
@@ -111,9 +111,9 @@ namespace MeltaTra.Server
             {
                 // Only a real Dispose call closes the trace file; the disposed flag is set either
                 // way, so a second call does nothing.
-                if (bDisposing && oTraceFile != null)
+                if (bDisposing && m_oTraceFile != null)
                 {
-                    oTraceFile.Dispose();
+                    m_oTraceFile.Dispose();
                 }
                 // Indicate that the instance has been disposed.
                 m_bDisposed = true;
@@ -148,12 +148,12 @@ namespace MeltaTra.Server
         /// <param name="strMessage">The message to write</param>
         public void Trace(string strMessage)
         {
-            if (oTraceFile != null)
+            if (m_oTraceFile != null)
             {
-                oTraceFile.WriteLine("{0} : {1}", System.DateTime.Now, strMessage);
+                m_oTraceFile.WriteLine("{0} : {1}", System.DateTime.Now, strMessage);
                 // Flushing after every line keeps the trace file complete if the process ends
                 // abruptly.
-                oTraceFile.Flush();                
+                m_oTraceFile.Flush();                
             }
         }
         
@@ -165,16 +165,16 @@ namespace MeltaTra.Server
         {
             // Any previous writer is closed first, so calling this again switches files rather
             // than leaking the old handle.
-            if (oTraceFile != null)
+            if (m_oTraceFile != null)
 			{
-				oTraceFile.Dispose();
-				oTraceFile = null;
+				m_oTraceFile.Dispose();
+				m_oTraceFile = null;
 			}
             if (!string.IsNullOrEmpty(strTraceFilePath))
             {
                 // Opens in append mode, creating the file if needed, so restarts keep earlier
                 // trace lines.
-                oTraceFile = new StreamWriter(strTraceFilePath, true);
+                m_oTraceFile = new StreamWriter(strTraceFilePath, true);
             }
         }
         
@@ -268,8 +268,8 @@ namespace MeltaTra.Server
 
 		                    // One thread per config file. Threads are foreground by default, so
 		                    // each keeps the process alive until its loop ends.
-		                    Thread t = new Thread(PluginThreadRunner);
-		                    t.Start(tConfig);
+		                    Thread oThread = new Thread(PluginThreadRunner);
+		                    oThread.Start(tConfig);
 						}
 	                	catch (Exception e)
 	                	{
@@ -334,16 +334,16 @@ namespace MeltaTra.Server
                         #endregion
                         
                         // Reset on every pass so a value from an earlier pass cannot be acted on.
-                        TPCMPluginRequest nRequest = default(TPCMPluginRequest);
+                        TPCMPluginRequest tRequest = default(TPCMPluginRequest);
                         #region Check plugin request
                         if (bRunning)
                         {
                             try
                             {
-                                result = ServerPlugin.GetPluginRequest(nPlugin, ref nRequest);
+                                result = ServerPlugin.GetPluginRequest(nPlugin, ref tRequest);
                                 if (result == TPCMReturnCode.pcmSuccess)
                                 {
-                                    switch (nRequest)
+                                    switch (tRequest)
                                     {
                                         case (TPCMPluginRequest.pluginRequestStop):
                                             tConfig.oPlugin.OnStop();
@@ -381,10 +381,10 @@ namespace MeltaTra.Server
                                 // Sleeps before polling, so an Enable or Unload request can take
                                 // up to about 5 seconds to be acted on.
                                 Thread.Sleep(5000);  // Only check every 5 seconds
-                                result = ServerPlugin.GetPluginRequest(nPlugin, ref nRequest);
+                                result = ServerPlugin.GetPluginRequest(nPlugin, ref tRequest);
                                 if (result == TPCMReturnCode.pcmSuccess)
                                 {
-                                    switch (nRequest)
+                                    switch (tRequest)
                                     {
                                         case (TPCMPluginRequest.pluginRequestStart):
                                             // An Enable request does nothing while the config file
