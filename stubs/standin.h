@@ -107,7 +107,7 @@ struct TPCMConnection { unsigned nID; char* strServer; char* strUsername; unsign
 struct TPCMStreamFile
 {
     unsigned nId; char* pszName; unsigned nHeadRev; unsigned nRevision; TDateTime tModTime;
-    unsigned short nState; char* strLockedBy; unsigned xxxnConflictRev; char* strMIMEType;
+    unsigned short nState; char* strLockedBy; unsigned nConflictRev; char* strMIMEType;
 };
 struct TPCMStreamFileRev
 {

@@ -204,7 +204,7 @@ EXPORT TPCMReturnCode PCM_GetStreamFile(void* hConnection, unsigned nReposId, un
     ptFile->tModTime = toDate(pHead->tTime);
     ptFile->nState = 0;
     ptFile->strLockedBy = dup("");
-    ptFile->xxxnConflictRev = 0;
+    ptFile->nConflictRev = 0;
     ptFile->strMIMEType = dup(pHead->strFileType);
     return pcmSuccess;
 }

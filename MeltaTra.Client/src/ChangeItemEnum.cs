@@ -119,10 +119,10 @@ namespace MeltaTra.Client
 			{
 				// Browsed changesets carry a stream. Workspace changesets have none, so their
 				// connection is reached through the workspace's stream.
-				Stream oLoadStream = m_oChangeset.Stream;
-				if (oLoadStream != null)
+				Stream oStream = m_oChangeset.Stream;
+				if (oStream != null)
 				{
-					return oLoadStream.Repository.Connection;
+					return oStream.Repository.Connection;
 				}
 
 				return m_oChangeset.Workspace.Stream.Repository.Connection;

@@ -144,10 +144,10 @@ namespace MeltaTra.Client
 		{
 			get
 			{
-				Stream oLoadStream = m_oChangeset.Stream;
-				if (oLoadStream != null)
+				Stream oStream = m_oChangeset.Stream;
+				if (oStream != null)
 				{
-					return oLoadStream.Repository.Connection;
+					return oStream.Repository.Connection;
 				}
 
 				return m_oChangeset.Workspace.Stream.Repository.Connection;

@@ -1152,8 +1152,8 @@ namespace MeltaTra.Client
 
         /// <summary>
         /// Six integer calendar fields with no milliseconds and no time zone. Public so callers can
-        /// build one, but the fields are internal, so only the DateTime constructor below can set
-        /// them from outside the assembly. It is passed by value to the native calls, so its field
+        /// build one, but the fields are internal, so only this assembly, through the DateTime
+        /// constructor below, can set them. It is passed by value to the native calls, so its field
         /// order and widths must match the native record exactly.
         /// </summary>
         public struct TDateTime
@@ -1451,10 +1451,10 @@ namespace MeltaTra.Client
             internal ushort nState;
             internal string strLockedBy;
             /// <summary>
-            /// The odd name must stay as it is only in C#. The marshaller goes by position, not
-            /// name, so renaming is harmless, but removing the field shifts strMIMEType.
+            /// Not read here. The marshaller goes by position, not name, so removing the field
+            /// would shift strMIMEType.
             /// </summary>
-            internal uint xxxnConflictRev;
+            internal uint nConflictRev;
             internal string strMIMEType;
         };
 
