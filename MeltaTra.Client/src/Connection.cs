@@ -268,14 +268,14 @@ namespace MeltaTra.Client
                     return;
                 }
                 m_arrRepositories.Clear();
-                SDK.TRepository t = new SDK.TRepository();
+                SDK.TRepository tRepository = new SDK.TRepository();
                 IntPtr nPos = IntPtr.Zero;
-                SDK.TPCMReturnCode nRet = SDK.PCM_GetFirstRepos(Handle, ref nPos, ref t);
+                SDK.TPCMReturnCode nRet = SDK.PCM_GetFirstRepos(Handle, ref nPos, ref tRepository);
                 HandleExceptions();
                 while (nRet == SDK.TPCMReturnCode.pcmSuccess)
                 {
-                    m_arrRepositories.Add(new Repository(t.nId, t.tHandle, t.strName, t.nPermissions, this));
-                    nRet = SDK.PCM_GetNextRepos(Handle, ref nPos, ref t);
+                    m_arrRepositories.Add(new Repository(tRepository.nId, tRepository.tHandle, tRepository.strName, tRepository.nPermissions, this));
+                    nRet = SDK.PCM_GetNextRepos(Handle, ref nPos, ref tRepository);
                     HandleExceptions();
                 }
                 m_bLoadedRepositories = true;
@@ -288,130 +288,130 @@ namespace MeltaTra.Client
         }
 
         /// <summary>Fills the event class of the native event's kind and raises it.</summary>
-        private void RaiseSysEvent(SDK.TSysEvent t)
+        private void RaiseSysEvent(SDK.TSysEvent tEvent)
         {
-            DateTime oTime = ToDateTime(t.oTimestamp);
-            switch (t.tType)
+            DateTime oTime = ToDateTime(tEvent.oTimestamp);
+            switch (tEvent.tType)
             {
                 case SDK.TSysEventType.eventUserConnected:
                     UserConnectedEvent oConnected = new UserConnectedEvent();
                     oConnected.Connection = this;
-                    oConnected.UserName = t.strUser;
-                    oConnected.ClientName = t.strClient;
-                    oConnected.Address = t.strAddress;
+                    oConnected.UserName = tEvent.strUser;
+                    oConnected.ClientName = tEvent.strClient;
+                    oConnected.Address = tEvent.strAddress;
                     oConnected.DateAndTime = oTime;
                     if (UserConnected != null) UserConnected(oConnected);
                     break;
                 case SDK.TSysEventType.eventUserDisconnected:
                     UserDisconnectedEvent oDisconnected = new UserDisconnectedEvent();
                     oDisconnected.Connection = this;
-                    oDisconnected.UserName = t.strUser;
-                    oDisconnected.ClientName = t.strClient;
-                    oDisconnected.Address = t.strAddress;
+                    oDisconnected.UserName = tEvent.strUser;
+                    oDisconnected.ClientName = tEvent.strClient;
+                    oDisconnected.Address = tEvent.strAddress;
                     oDisconnected.DateAndTime = oTime;
                     if (UserDisconnected != null) UserDisconnected(oDisconnected);
                     break;
                 case SDK.TSysEventType.eventReposCreated:
                     ReposCreatedEvent oReposCreated = new ReposCreatedEvent();
                     oReposCreated.Connection = this;
-                    oReposCreated.RepositoryName = t.strRepos;
+                    oReposCreated.RepositoryName = tEvent.strRepos;
                     oReposCreated.DateAndTime = oTime;
                     if (ReposCreated != null) ReposCreated(oReposCreated);
                     break;
                 case SDK.TSysEventType.eventReposDeleted:
                     ReposDeletedEvent oReposDeleted = new ReposDeletedEvent();
                     oReposDeleted.Connection = this;
-                    oReposDeleted.Repos = t.strRepos;
+                    oReposDeleted.Repos = tEvent.strRepos;
                     oReposDeleted.DateAndTime = oTime;
                     if (ReposDeleted != null) ReposDeleted(oReposDeleted);
                     break;
                 case SDK.TSysEventType.eventStreamCreated:
                     StreamCreatedEvent oStreamCreated = new StreamCreatedEvent();
                     oStreamCreated.Connection = this;
-                    oStreamCreated.RepositoryName = t.strRepos;
-                    oStreamCreated.StreamName = t.strStream;
+                    oStreamCreated.RepositoryName = tEvent.strRepos;
+                    oStreamCreated.StreamName = tEvent.strStream;
                     oStreamCreated.DateAndTime = oTime;
                     if (StreamCreated != null) StreamCreated(oStreamCreated);
                     break;
                 case SDK.TSysEventType.eventStreamDeleted:
                     StreamDeletedEvent oStreamDeleted = new StreamDeletedEvent();
                     oStreamDeleted.Connection = this;
-                    oStreamDeleted.RepositoryName = t.strRepos;
-                    oStreamDeleted.StreamName = t.strStream;
+                    oStreamDeleted.RepositoryName = tEvent.strRepos;
+                    oStreamDeleted.StreamName = tEvent.strStream;
                     oStreamDeleted.DateAndTime = oTime;
                     if (StreamDeleted != null) StreamDeleted(oStreamDeleted);
                     break;
                 case SDK.TSysEventType.eventChangeSubmitted:
                     ChangeSubmittedEvent oSubmitted = new ChangeSubmittedEvent();
                     oSubmitted.Connection = this;
-                    oSubmitted.RepositoryName = t.strRepos;
-                    oSubmitted.StreamName = t.strStream;
-                    oSubmitted.ChangeID = t.strChangeID;
+                    oSubmitted.RepositoryName = tEvent.strRepos;
+                    oSubmitted.StreamName = tEvent.strStream;
+                    oSubmitted.ChangeID = tEvent.strChangeID;
                     oSubmitted.DateAndTime = oTime;
                     if (ChangeSubmitted != null) ChangeSubmitted(oSubmitted);
                     break;
                 case SDK.TSysEventType.eventReviewAssigned:
                     ReviewAssignedEvent oAssigned = new ReviewAssignedEvent();
                     oAssigned.Connection = this;
-                    oAssigned.RepositoryName = t.strRepos;
-                    oAssigned.PreChangeID = t.strPreChangeID;
-                    oAssigned.UserName = t.strUser;
+                    oAssigned.RepositoryName = tEvent.strRepos;
+                    oAssigned.PreChangeID = tEvent.strPreChangeID;
+                    oAssigned.UserName = tEvent.strUser;
                     oAssigned.DateAndTime = oTime;
                     if (ReviewAssigned != null) ReviewAssigned(oAssigned);
                     break;
                 case SDK.TSysEventType.eventReviewAccepted:
                     ReviewAcceptedEvent oAccepted = new ReviewAcceptedEvent();
                     oAccepted.Connection = this;
-                    oAccepted.RepositoryName = t.strRepos;
-                    oAccepted.PreChangeID = t.strPreChangeID;
-                    oAccepted.UserName = t.strUser;
+                    oAccepted.RepositoryName = tEvent.strRepos;
+                    oAccepted.PreChangeID = tEvent.strPreChangeID;
+                    oAccepted.UserName = tEvent.strUser;
                     oAccepted.DateAndTime = oTime;
                     if (ReviewAccepted != null) ReviewAccepted(oAccepted);
                     break;
                 case SDK.TSysEventType.eventReviewRejected:
                     ReviewRejectedEvent oRejected = new ReviewRejectedEvent();
                     oRejected.Connection = this;
-                    oRejected.RepositoryName = t.strRepos;
-                    oRejected.PreChangeID = t.strPreChangeID;
-                    oRejected.UserName = t.strUser;
+                    oRejected.RepositoryName = tEvent.strRepos;
+                    oRejected.PreChangeID = tEvent.strPreChangeID;
+                    oRejected.UserName = tEvent.strUser;
                     oRejected.DateAndTime = oTime;
                     if (ReviewRejected != null) ReviewRejected(oRejected);
                     break;
                 case SDK.TSysEventType.eventReviewFailed:
                     ReviewFailedEvent oFailed = new ReviewFailedEvent();
                     oFailed.Connection = this;
-                    oFailed.RepositoryName = t.strRepos;
-                    oFailed.PreChangeID = t.strPreChangeID;
-                    oFailed.UserName = t.strUser;
+                    oFailed.RepositoryName = tEvent.strRepos;
+                    oFailed.PreChangeID = tEvent.strPreChangeID;
+                    oFailed.UserName = tEvent.strUser;
                     oFailed.DateAndTime = oTime;
                     if (ReviewFailed != null) ReviewFailed(oFailed);
                     break;
                 case SDK.TSysEventType.eventIssueAction:
                     IssueActionEvent oIssueAction = new IssueActionEvent();
                     oIssueAction.Connection = this;
-                    oIssueAction.RepositoryName = t.strRepos;
-                    oIssueAction.IssueRef = t.strIssueRef;
-                    oIssueAction.IssueTypeName = t.strIssueType;
-                    oIssueAction.IssueActionName = t.strIssueAction;
-                    oIssueAction.UserName = t.strUser;
+                    oIssueAction.RepositoryName = tEvent.strRepos;
+                    oIssueAction.IssueRef = tEvent.strIssueRef;
+                    oIssueAction.IssueTypeName = tEvent.strIssueType;
+                    oIssueAction.IssueActionName = tEvent.strIssueAction;
+                    oIssueAction.UserName = tEvent.strUser;
                     oIssueAction.DateAndTime = oTime;
                     if (IssueAction != null) IssueAction(oIssueAction);
                     break;
                 case SDK.TSysEventType.eventEventCreated:
                     EventCreatedEvent oEventCreated = new EventCreatedEvent();
                     oEventCreated.Connection = this;
-                    oEventCreated.EventID = t.nEventID;
+                    oEventCreated.EventID = tEvent.nEventID;
                     if (EventCreated != null) EventCreated(oEventCreated);
                     break;
                 case SDK.TSysEventType.eventCustomAction:
                     CustomActionEvent oCustom = new CustomActionEvent();
                     oCustom.Connection = this;
-                    oCustom.RepositoryName = t.strRepos;
-                    oCustom.StreamName = t.strStream;
-                    oCustom.ChangeID = t.strChangeID;
-                    oCustom.Action = t.strCustomAction;
-                    oCustom.UserName = t.strUser;
-                    oCustom.CustomActionID = t.nCustomActionID;
+                    oCustom.RepositoryName = tEvent.strRepos;
+                    oCustom.StreamName = tEvent.strStream;
+                    oCustom.ChangeID = tEvent.strChangeID;
+                    oCustom.Action = tEvent.strCustomAction;
+                    oCustom.UserName = tEvent.strUser;
+                    oCustom.CustomActionID = tEvent.nCustomActionID;
                     oCustom.DateAndTime = oTime;
                     if (CustomAction != null) CustomAction(oCustom);
                     // The handlers' answer goes back to the server.
@@ -421,27 +421,27 @@ namespace MeltaTra.Client
                 case SDK.TSysEventType.eventAutoMergeFailed:
                     MergeEvent oMerge = new MergeEvent();
                     oMerge.Connection = this;
-                    oMerge.RepositoryName = t.strRepos;
-                    oMerge.StreamName = t.strStream;
-                    oMerge.MergeStreamName = t.strMergeStream;
-                    oMerge.ChangeID = t.strChangeID;
+                    oMerge.RepositoryName = tEvent.strRepos;
+                    oMerge.StreamName = tEvent.strStream;
+                    oMerge.MergeStreamName = tEvent.strMergeStream;
+                    oMerge.ChangeID = tEvent.strChangeID;
                     oMerge.DateAndTime = oTime;
                     if (AutoMergeFailed != null) AutoMergeFailed(oMerge);
                     break;
                 case SDK.TSysEventType.eventProjectItemCreated:
-                    if (ProjectItemCreated != null) ProjectItemCreated(new ProjectItemEvent(this, t));
+                    if (ProjectItemCreated != null) ProjectItemCreated(new ProjectItemEvent(this, tEvent));
                     break;
                 case SDK.TSysEventType.eventProjectItemAssigned:
-                    if (ProjectItemAssigned != null) ProjectItemAssigned(new ProjectItemEvent(this, t));
+                    if (ProjectItemAssigned != null) ProjectItemAssigned(new ProjectItemEvent(this, tEvent));
                     break;
                 case SDK.TSysEventType.eventProjectItemChangedState:
-                    if (ProjectItemChangedState != null) ProjectItemChangedState(new ProjectItemEvent(this, t));
+                    if (ProjectItemChangedState != null) ProjectItemChangedState(new ProjectItemEvent(this, tEvent));
                     break;
                 case SDK.TSysEventType.eventProjectItemMoved:
-                    if (ProjectItemMoved != null) ProjectItemMoved(new ProjectItemEvent(this, t));
+                    if (ProjectItemMoved != null) ProjectItemMoved(new ProjectItemEvent(this, tEvent));
                     break;
                 case SDK.TSysEventType.eventProjectItemUpdated:
-                    if (ProjectItemUpdated != null) ProjectItemUpdated(new ProjectItemEvent(this, t));
+                    if (ProjectItemUpdated != null) ProjectItemUpdated(new ProjectItemEvent(this, tEvent));
                     break;
             }
         }

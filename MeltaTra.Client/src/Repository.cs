@@ -363,17 +363,17 @@ namespace MeltaTra.Client
                     return;
                 }
                 m_arrStreams.Clear();
-                SDK.TStream t = new SDK.TStream();
+                SDK.TStream tStream = new SDK.TStream();
                 SDK.TPCMReturnCode ret;
                 IntPtr nPos = System.IntPtr.Zero;
-                ret = SDK.PCM_GetFirstStream(m_oConnection.Handle, Id, ref nPos, ref t);
+                ret = SDK.PCM_GetFirstStream(m_oConnection.Handle, Id, ref nPos, ref tStream);
                 m_oConnection.HandleExceptions();
                 // Iteration ends on the first non-OK code, which also covers a repository with no
                 // streams.
                 while(ret == SDK.TPCMReturnCode.pcmSuccess)
                 {
-                    m_arrStreams.Add(new Stream(t.nId, t.nParentId, t.strName, t.strDescription, t.nRootFolderId, t.bIsFolder, t.nLastParentRefNo, t.nLockUserId, t.strStreamPath, this));
-                    ret = SDK.PCM_GetNextStream(m_oConnection.Handle, Id, ref nPos, ref t);
+                    m_arrStreams.Add(new Stream(tStream.nId, tStream.nParentId, tStream.strName, tStream.strDescription, tStream.nRootFolderId, tStream.bIsFolder, tStream.nLastParentRefNo, tStream.nLockUserId, tStream.strStreamPath, this));
+                    ret = SDK.PCM_GetNextStream(m_oConnection.Handle, Id, ref nPos, ref tStream);
                 }
                 // Errors from GetNextStream are only surfaced here, after the loop, unlike the
                 // workspace loop which checks on each step.
@@ -393,15 +393,15 @@ namespace MeltaTra.Client
                     return;
                 }
                 m_arrWorkspaces.Clear();
-                SDK.TWorkspace t = new SDK.TWorkspace();
+                SDK.TWorkspace tWorkspace = new SDK.TWorkspace();
                 SDK.TPCMReturnCode ret;
                 uint nIter = 0;			
-                ret = SDK.PCM_GetFirstWorkspace(m_oConnection.Handle, m_tHandle, ref nIter, ref t);
+                ret = SDK.PCM_GetFirstWorkspace(m_oConnection.Handle, m_tHandle, ref nIter, ref tWorkspace);
                 m_oConnection.HandleExceptions();
                 while(ret == SDK.TPCMReturnCode.pcmSuccess)
                 {
-                    m_arrWorkspaces.Add(new Workspace(this, t));
-                    ret = SDK.PCM_GetNextWorkspace(m_oConnection.Handle, m_tHandle, ref nIter, ref t);
+                    m_arrWorkspaces.Add(new Workspace(this, tWorkspace));
+                    ret = SDK.PCM_GetNextWorkspace(m_oConnection.Handle, m_tHandle, ref nIter, ref tWorkspace);
                     // Checked on every step so a failure mid-enumeration throws before a partial
                     // list is marked loaded.
                     m_oConnection.HandleExceptions();
